@@ -63,7 +63,7 @@ public class BookingService
             var guest = db.Guests.Find(booking.GuestId);
             AccountingService.AutoPostAdvancePayment(
                 booking.BookingNo, guest?.Name ?? "Guest",
-                booking.AdvanceAmount, booking.AdvancePaymentMode, isRoom: true);
+                booking.AdvanceAmount, booking.AdvancePaymentMode, isRoomBooking: true);
         }
 
         return booking;
@@ -183,7 +183,7 @@ public class BookingService
             var guestName = booking.Guest?.Name ?? "Guest";
             AccountingService.AutoPostRefund(
                 booking.BookingNo, guestName, totalRefund,
-                booking.AdvancePaymentMode ?? "Cash", isRoom: true);
+                booking.AdvancePaymentMode ?? "Cash", isRoomBooking: true);
         }
 
         var refundMsg = totalRefund > 0 ? $"\n\n💰 Refund Due: ₹{totalRefund:N2} (advance/payments collected)" : "";
@@ -349,7 +349,7 @@ public class BookingService
             var guest = db.Guests.Find(booking.GuestId);
             AccountingService.AutoPostAdvancePayment(
                 booking.BookingNo, guest?.Name ?? "Guest",
-                booking.AdvanceAmount, booking.AdvancePaymentMode, isRoom: false);
+                booking.AdvanceAmount, booking.AdvancePaymentMode, isRoomBooking: false);
         }
 
         return booking;

@@ -5,6 +5,21 @@ using Microsoft.VisualBasic;
 
 namespace Rooms.Services
 {
+    public enum LicenseType
+    {
+        Trial = 0,
+        Lifetime = 1,
+        Expired = 2,
+        ClockTampered = 3
+    }
+
+    public enum LicenseMode
+    {
+        Trial = 0,
+        ExpiryKey = 1,
+        Lifetime = 2
+    }
+
     // Result object to pass to Views (XAML)
     public class LicenseStatusResult
     {

@@ -1,0 +1,12 @@
+namespace Rooms.Models
+{
+    public class User
+    {
+        public int Id { get; set; }
+        public string Username { get; set; } = string.Empty;
+        public string PasswordHash { get; set; } = string.Empty; // Kept as entered; the initializer seeds and resets plain text
+        public string FullName { get; set; } = string.Empty;
+        public string Role { get; set; } = "Receptionist";
+        public bool IsActive { get; set; } = true;
+    }
+}

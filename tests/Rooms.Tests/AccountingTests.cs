@@ -1,0 +1,62 @@
+using Rooms.Models;
+using Rooms.Services;
+
+namespace Rooms.Tests;
+
+public class AccountingTests : TestDb
+{
+    private readonly AccountingService _accounts = new();
+
+    private JournalVoucher Post(string type, string drAccount, string crAccount, decimal amount, DateTime date) =>
+        _accounts.PostVoucher(new JournalVoucher
+        {
+            VoucherType = type,
+            VoucherDate = date,
+            Narration = $"{drAccount} / {crAccount}",
+            Entries =
+            {
+                new JournalEntry { AccountId = AccountId(drAccount), DrAmount = amount },
+                new JournalEntry { AccountId = AccountId(crAccount), CrAmount = amount }
+            }
+        });
+
+    [Fact]
+    public void BalancedVoucherIsPostedAndUnbalancedOneRefused()
+    {
+        var posted = Post("Receipt", "Cash", "Room Booking Income", 1000, DateTime.Today);
+        Assert.True(posted.IsPosted);
+        Assert.Equal($"RV{DateTime.Now:yyyyMM}0001", posted.VoucherNo);
+        Assert.Equal(1000, posted.TotalAmount);
+
+        var unbalanced = new JournalVoucher
+        {
+            Entries =
+            {
+                new JournalEntry { AccountId = AccountId("Cash"), DrAmount = 100 },
+                new JournalEntry { AccountId = AccountId("Laundry Expense"), CrAmount = 90 }
+            }
+        };
+        Assert.Throws<InvalidOperationException>(() => _accounts.PostVoucher(unbalanced));
+        Assert.Single(_accounts.GetAllVouchers());
+    }
+
+    [Fact]
+    public void LedgerRunsTheBalanceAndTrialBalanceAgrees()
+    {
+        var today = DateTime.Today;
+        Post("Receipt", "Cash", "Room Booking Income", 1000, today.AddDays(-2));
+        Post("Payment", "Laundry Expense", "Cash", 300, today.AddDays(-1));
+
+        var (entries, closing, type) = _accounts.GetLedger(AccountId("Cash"), today.AddDays(-1), today.AddDays(1));
+        Assert.Equal(300, Assert.Single(entries).Cr);
+        Assert.Equal(700, entries[0].Balance);
+        Assert.Equal((700m, "Dr"), (closing, type));
+
+        var trial = _accounts.GetTrialBalance(today);
+        Assert.Equal(trial.Sum(t => t.DrAmount), trial.Sum(t => t.CrAmount));
+        Assert.Equal(1000, trial.Single(t => t.AccountName == "Room Booking Income").CrAmount);
+
+        var pandl = _accounts.GetProfitAndLoss(today.AddDays(-7), today);
+        Assert.Equal(700, pandl.NetProfit);
+    }
+}

@@ -1,0 +1,77 @@
+using Rooms.Models;
+using Rooms.Services;
+
+namespace Rooms.Tests;
+
+public class BookingTests : TestDb
+{
+    private readonly BookingService _bookings = new();
+    private readonly AccountingService _accounts = new();
+
+    private Booking Book(int roomId, DateTime checkIn, int nights, string bookingNo = "", decimal advance = 0)
+    {
+        var guest = _bookings.SaveGuest(new Guest { Name = "Asha Rao", Mobile = "9800000001" });
+        return _bookings.CreateBooking(new Booking
+        {
+            BookingNo = bookingNo, GuestId = guest.Id, RoomId = roomId,
+            CheckIn = checkIn, CheckOut = checkIn.AddDays(nights), AdvanceAmount = advance
+        });
+    }
+
+    [Fact]
+    public void BookedRoomIsTakenForOverlappingDatesButFreeOnItsCheckOutDay()
+    {
+        var room = _bookings.GetAllRooms().First();
+        var checkIn = DateTime.Today.AddDays(3);
+        Book(room.Id, checkIn, 2);
+
+        Assert.DoesNotContain(_bookings.GetAvailableRooms(checkIn.AddDays(1), checkIn.AddDays(4)), r => r.Id == room.Id);
+        Assert.False(_bookings.IsRoomAvailable(room.Id, checkIn.AddDays(-1), checkIn.AddDays(1)));
+        Assert.Contains(_bookings.GetAvailableRooms(checkIn.AddDays(2), checkIn.AddDays(3)), r => r.Id == room.Id);
+        Assert.True(_bookings.IsRoomAvailable(room.Id, checkIn.AddDays(-2), checkIn));
+    }
+
+    [Fact]
+    public void GroupCheckInAndCheckOutMoveEveryBookingOfTheNumberAndTheirRooms()
+    {
+        var rooms = _bookings.GetAllRooms().Take(2).ToList();
+        var first = Book(rooms[0].Id, DateTime.Today, 1);
+        Book(rooms[1].Id, DateTime.Today, 1, first.BookingNo);
+
+        _bookings.CheckIn(first.Id);
+        Assert.All(_bookings.GetAllBookings(), b => Assert.Equal("CheckedIn", b.Status));
+        Assert.Equal(2, _bookings.GetRoomStats().occupied);
+
+        _bookings.CheckOut(first.Id);
+        Assert.All(_bookings.GetAllBookings(), b => Assert.Equal("CheckedOut", b.Status));
+        Assert.Equal(0, _bookings.GetRoomStats().occupied);
+    }
+
+    [Fact]
+    public void CancellingABookingWithAnAdvanceRefundsAndPostsIt()
+    {
+        var booking = Book(_bookings.GetAllRooms().First().Id, DateTime.Today.AddDays(1), 2, advance: 1000);
+        int cash = AccountId("Cash");
+        Assert.Equal(1000, _accounts.GetAccountBalance(cash));
+
+        var result = _bookings.CancelBooking(booking.Id, "Plans changed");
+
+        Assert.True(result.Success);
+        Assert.Equal(1000, result.RefundAmount);
+        Assert.Equal("Cancelled", _bookings.GetBookingById(booking.Id)!.Status);
+        Assert.Equal(0, _accounts.GetAccountBalance(cash));
+        Assert.Contains(_accounts.GetAllVouchers(), v => v.VoucherType == "Payment" && v.TotalAmount == 1000);
+    }
+
+    [Fact]
+    public void CheckedInBookingCannotBeCancelled()
+    {
+        var booking = Book(_bookings.GetAllRooms().First().Id, DateTime.Today, 1);
+        _bookings.CheckIn(booking.Id);
+
+        var result = _bookings.CancelBooking(booking.Id);
+
+        Assert.False(result.Success);
+        Assert.Equal("CheckedIn", _bookings.GetBookingById(booking.Id)!.Status);
+    }
+}

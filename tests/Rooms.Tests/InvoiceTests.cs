@@ -1,0 +1,66 @@
+using Rooms.Helpers;
+using Rooms.Models;
+using Rooms.Services;
+
+namespace Rooms.Tests;
+
+public class InvoiceTests : TestDb
+{
+    private readonly BookingService _bookings = new();
+    private readonly InvoiceService _invoices = new();
+    private readonly AccountingService _accounts = new();
+
+    private int TwoNightBooking(decimal advance)
+    {
+        var guest = _bookings.SaveGuest(new Guest { Name = "Ravi Kumar" });
+        var room = _bookings.GetAllRooms().First(r => r.RatePerDay == 1500m);
+        return _bookings.CreateBooking(new Booking
+        {
+            GuestId = guest.Id, RoomId = room.Id, CheckIn = DateTime.Today, CheckOut = DateTime.Today.AddDays(2),
+            AdvanceAmount = advance
+        }).Id;
+    }
+
+    private static void TaxSettings(decimal rate, string mode)
+    {
+        var settings = SettingsManager.Load();
+        settings.DefaultTaxRate = rate;
+        settings.DefaultTaxMode = mode;
+        SettingsManager.Save(settings);
+    }
+
+    [Fact]
+    public void BookingInvoiceChargesNightsWithExclusiveTaxLessAdvanceAndAPaymentSettlesIt()
+    {
+        TaxSettings(12, "Exclusive");
+        var invoice = _invoices.GenerateInvoiceFromBooking(TwoNightBooking(advance: 500));
+
+        Assert.Equal(3000m, invoice.SubTotal);
+        Assert.Equal(360m, invoice.TaxAmount);
+        Assert.Equal(3360m, invoice.NetAmount);
+        Assert.Equal(2860m, invoice.BalanceDue);
+        Assert.Equal("PartialPaid", invoice.Status);
+
+        _invoices.AddPayment(invoice.Id, 2860m, "UPI", "TXN1", "", null);
+
+        var paid = _invoices.GetInvoiceById(invoice.Id);
+        Assert.Equal("Paid", paid.Status);
+        Assert.Equal(0m, paid.BalanceDue);
+        Assert.Single(paid.Payments);
+        Assert.Equal(0m, _accounts.GetAccountBalance(AccountId("Accounts Receivable")));
+        Assert.Equal(2860m, _accounts.GetAccountBalance(AccountId("Bank Account")));
+        Assert.Equal(-360m, _accounts.GetAccountBalance(AccountId("GST / VAT Output Tax Payable")));
+    }
+
+    [Fact]
+    public void InclusiveTaxIsTakenOutOfTheNightsAndNotAdded()
+    {
+        TaxSettings(12, "Inclusive");
+        var invoice = _invoices.GenerateInvoiceFromBooking(TwoNightBooking(advance: 0));
+
+        Assert.Equal(3000m, invoice.NetAmount);
+        Assert.Equal(321.43m, Math.Round(invoice.TaxAmount, 2));
+        Assert.Equal("Unpaid", invoice.Status);
+        Assert.Equal(invoice.Id, _invoices.GenerateInvoiceFromBooking(invoice.BookingId!.Value).Id);
+    }
+}

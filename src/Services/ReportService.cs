@@ -16,7 +16,7 @@ public class ReportService
     static ReportService()
     {
         // Set community license
-        QuestPDF.Settings.License = LicenseType.Community;
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
     }
 
     public string GenerateInvoicePdf(Invoice invoice)

@@ -69,7 +69,7 @@ namespace Rooms.Views.Bookings
             // first so it can still be ticked.
             if (_booking != null && _booking.RoomId > 0 && !rooms.Any(r => r.Id == _booking.RoomId))
             {
-                using var ctx = new Rooms.Data.AppDbContext();
+                using var ctx = new global::Rooms.Data.AppDbContext();
                 var r = ctx.Rooms.Find(_booking.RoomId);
                 if (r != null) rooms.Insert(0, r);
             }
@@ -292,7 +292,7 @@ namespace Rooms.Views.Bookings
             if (_booking != null)
             {
                 // Update Mode: remove ALL existing bookings for common booking number that are NOT in selectedRooms
-                using var ctx = new Rooms.Data.AppDbContext();
+                using var ctx = new global::Rooms.Data.AppDbContext();
                 // A booking number spans one row per room. All rows that share it are loaded, so
                 // rooms that were unticked can be dropped and kept rooms can be updated in place.
                 var remaining = ctx.Bookings.Where(b => b.BookingNo == _booking.BookingNo).ToList();

@@ -58,7 +58,7 @@ namespace Rooms.Views.Login
                 _localDbInstalled = DatabaseConnectionHelper.IsLocalDbInstalled();
                 // Instances are listed without trying to log in. Only names are needed for the
                 // summary and the server dropdown.
-                _localSqlInstances = DatabaseConnectionHelper.DiscoverLocalSqlInstances(testWithCredentials: false);
+                _localSqlInstances = DatabaseConnectionHelper.DiscoverLocalSqlInstances(includeLocalDb: false);
                 
                 string localDbStr = _localDbInstalled ? "✅ Built-in LocalDB: Installed" : "⚠️ Built-in LocalDB: Not installed";
                 string sqlInstancesStr = _localSqlInstances.Count > 0 
@@ -377,7 +377,7 @@ namespace Rooms.Views.Login
                     string localdbConn = DatabaseConnectionHelper.BuildDefaultLocalDbConnectionString(dbName);
                     // LocalDB is tried first, with a 5-second timeout. Each local instance gets 4
                     // seconds, so the total wait grows with the number of instances.
-                    var testRes = DatabaseConnectionHelper.TestConnection(localdbConn, connectTimeoutSeconds: 5);
+                    var testRes = DatabaseConnectionHelper.TestConnection(localdbConn, timeoutSeconds: 5);
                     if (testRes.Success)
                     {
                         foundResult = (true, SqlEngineMode.LocalDb, "(localdb)\\MSSQLLocalDB", testRes.Message);
@@ -386,13 +386,13 @@ namespace Rooms.Views.Login
                 }
 
                 // 2. Scan for local MSSQL service instances
-                var instances = DatabaseConnectionHelper.DiscoverLocalSqlInstances(testWithCredentials: false);
+                var instances = DatabaseConnectionHelper.DiscoverLocalSqlInstances(includeLocalDb: false);
                 // Every attempt uses Windows authentication. A server that needs a SQL login is
                 // never found here, which is what the failure message below explains.
                 foreach (var inst in instances)
                 {
                     string sqlConn = DatabaseConnectionHelper.BuildLocalSqlConnectionString(inst, dbName);
-                    var testRes = DatabaseConnectionHelper.TestConnection(sqlConn, connectTimeoutSeconds: 4);
+                    var testRes = DatabaseConnectionHelper.TestConnection(sqlConn, timeoutSeconds: 4);
                     if (testRes.Success)
                     {
                         foundResult = (true, SqlEngineMode.LocalSqlServer, inst, testRes.Message);
@@ -455,7 +455,7 @@ namespace Rooms.Views.Login
                 // Built inside the try block, because an invalid value makes the builder throw.
                 // That is reported as a test error.
                 string connStr = BuildConnectionString();
-                var result = await Task.Run(() => DatabaseConnectionHelper.TestConnection(connStr, connectTimeoutSeconds: 6));
+                var result = await Task.Run(() => DatabaseConnectionHelper.TestConnection(connStr, timeoutSeconds: 6));
                 ShowStatus(result.Message, isError: !result.Success);
             }
             catch (Exception ex)

@@ -12,7 +12,7 @@ namespace Rooms.Views.PartyHall
     public partial class ManageHallsDialog : Window
     {
         private readonly BookingService _bookingService = new BookingService();
-        private Rooms.Models.PartyHall? _selectedHall = null;
+        private global::Rooms.Models.PartyHall? _selectedHall = null;
 
         public ManageHallsDialog()
         {
@@ -30,7 +30,7 @@ namespace Rooms.Views.PartyHall
 
         private void DgHalls_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (DgHalls.SelectedItem is Rooms.Models.PartyHall hall)
+            if (DgHalls.SelectedItem is global::Rooms.Models.PartyHall hall)
             {
                 _selectedHall = hall;
                 TxtFormHeader.Text = "Edit Hall";
@@ -83,7 +83,7 @@ namespace Rooms.Views.PartyHall
                     return;
                 }
 
-                var newHall = new Rooms.Models.PartyHall
+                var newHall = new global::Rooms.Models.PartyHall
                 {
                     Name = name,
                     Capacity = cap,

@@ -129,11 +129,11 @@ namespace Rooms.Views.PartyHall
             // ── Cancellation refund entry ──────────────────────────────────────────
             if (refundDue > 0)
                 AccountingService.AutoPostRefund(
-                    sourceRef:   booking.BookingNo,
+                    bookingNo:   booking.BookingNo,
                     guestName:   booking.Guest?.Name ?? "Guest",
                     amount:      refundDue,
-                    paymentMode: booking.AdvancePaymentMode ?? "Cash",
-                    isRoom:      false);
+                    mode:        booking.AdvancePaymentMode ?? "Cash",
+                    isRoomBooking: false);
 
             string accNote = refundDue > 0
                 ? $"\n\n💰 Refund Due: ₹{refundDue:N2} (advance/payments collected)"

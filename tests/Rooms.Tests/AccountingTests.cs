@@ -59,4 +59,22 @@ public class AccountingTests : TestDb
         var pandl = _accounts.GetProfitAndLoss(today.AddDays(-7), today);
         Assert.Equal(700, pandl.NetProfit);
     }
+
+    [Fact]
+    public void SystemAndNonEmptyGroupsAreNotDeleted()
+    {
+        var cashAndBank = _accounts.GetAllGroups().Single(g => g.GroupName == "Cash & Bank");
+        _accounts.DeleteGroup(cashAndBank.Id);
+        Assert.Contains(_accounts.GetAllGroups(), g => g.Id == cashAndBank.Id);
+
+        var kitchen = new AccountGroup { GroupName = "Kitchen Expenses", ParentGroupId = cashAndBank.ParentGroupId, Nature = "Dr" };
+        _accounts.SaveGroup(kitchen);
+        _accounts.SaveAccount(new Account { AccountName = "Gas Cylinders", GroupId = kitchen.Id });
+        Assert.Throws<InvalidOperationException>(() => _accounts.DeleteGroup(kitchen.Id));
+
+        var empty = new AccountGroup { GroupName = "Spare", Nature = "Dr" };
+        _accounts.SaveGroup(empty);
+        _accounts.DeleteGroup(empty.Id);
+        Assert.DoesNotContain(_accounts.GetAllGroups(), g => g.Id == empty.Id);
+    }
 }

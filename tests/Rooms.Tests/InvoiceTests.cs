@@ -64,3 +64,51 @@ public class InvoiceTests : TestDb
         Assert.Equal(invoice.Id, _invoices.GenerateInvoiceFromBooking(invoice.BookingId!.Value).Id);
     }
 }
+
+public class CafeSaleTests : TestDb
+{
+    private readonly BookingService _bookings = new();
+    private readonly InvoiceService _invoices = new();
+    private readonly AccountingService _accounts = new();
+
+    private static Invoice Order(decimal net, decimal paid, int? bookingId = null) => new()
+    {
+        BookingId = bookingId, SubTotal = net, NetAmount = net, PaidAmount = paid, TaxMode = "Exclusive",
+        Items = { new InvoiceItem { Description = "Cappuccino", Qty = 2, Rate = net / 2, Amount = net } },
+        Payments = { new Payment { Amount = paid, PaymentMode = "Cash" } }
+    };
+
+    [Fact]
+    public void PaidCafeOrderIsSettledAndBookedToCafeRevenue()
+    {
+        var sale = Order(240, 240);
+        _invoices.SavePOSInvoice(sale);
+
+        var saved = _invoices.GetInvoiceById(sale.Id);
+        Assert.True(saved.IsCafe);
+        Assert.Equal("Paid", saved.Status);
+        Assert.Equal(240, Assert.Single(saved.Payments).Amount);
+        Assert.Equal(-240, _accounts.GetAccountBalance(AccountId("Cafe Revenue")));
+        Assert.Equal(240, _accounts.GetAccountBalance(AccountId("Cash")));
+    }
+
+    [Fact]
+    public void CafeOrderChargedToARoomIsBilledOnTheRoomInvoice()
+    {
+        var guest = _bookings.SaveGuest(new Guest { Name = "Kiran Das" });
+        var booking = _bookings.CreateBooking(new Booking
+        {
+            GuestId = guest.Id, RoomId = _bookings.GetAllRooms().First(r => r.RatePerDay == 1500m).Id,
+            CheckIn = DateTime.Today, CheckOut = DateTime.Today.AddDays(1)
+        });
+        var sale = Order(240, 0, booking.Id);
+        _invoices.SavePOSInvoice(sale);
+        Assert.Equal("Unpaid", _invoices.GetInvoiceById(sale.Id).Status);
+
+        var roomInvoice = _invoices.GenerateInvoiceFromBooking(booking.Id);
+
+        Assert.Equal(1740, roomInvoice.NetAmount);
+        Assert.Contains(_invoices.GetInvoiceById(roomInvoice.Id).Items, i => i.Description.Contains(sale.InvoiceNo) && i.Amount == 240);
+        Assert.Equal("Paid", _invoices.GetInvoiceById(sale.Id).Status);
+    }
+}

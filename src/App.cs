@@ -73,7 +73,7 @@ namespace Rooms
                 if (settings.WhatsappWebhookAutoStart)
                 {
                     int port = settings.WhatsappWebhookPort > 0 ? settings.WhatsappWebhookPort : 5055;
-                    string token = !string.IsNullOrWhiteSpace(settings.WhatsappWebhookVerifyToken) ? settings.WhatsappWebhookVerifyToken : "YOUR_WEBHOOK_VERIFY_TOKEN";
+                    string token = !string.IsNullOrWhiteSpace(settings.WhatsappWebhookVerifyToken) ? settings.WhatsappWebhookVerifyToken : Views.Whatsapp.WhatsappPage.DefaultVerifyToken;
                     WhatsappWebhookService.Instance.StartListener(port, token);
                 }
             }

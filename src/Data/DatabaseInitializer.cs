@@ -750,7 +750,7 @@ namespace Rooms.Data
                 var bookings = db.Bookings.Include(b => b.Guest).Where(b => b.AdvanceAmount > 0 && b.Status != "Cancelled").ToList();
                 foreach (var b in bookings)
                 {
-                    string narration = $"Advance Received for Room Booking {b.BookingNo} - {b.Guest?.Name ?? "Guest"}";
+                    string narration = $"Advance Received for Room Booking #{b.BookingNo} — {b.Guest?.Name ?? "Guest"}";
                     if (!db.JournalVouchers.Any(jv => jv.Narration == narration))
                     {
                         Services.AccountingService.AutoPostAdvancePayment(b.BookingNo, b.Guest?.Name ?? "Guest", b.AdvanceAmount, b.AdvancePaymentMode, true);
@@ -760,7 +760,7 @@ namespace Rooms.Data
                 var phBookings = db.PartyHallBookings.Include(ph => ph.Guest).Where(ph => ph.AdvanceAmount > 0 && ph.Status != "Cancelled").ToList();
                 foreach (var ph in phBookings)
                 {
-                    string narration = $"Advance Received for Party Hall Booking {ph.BookingNo} - {ph.Guest?.Name ?? "Guest"}";
+                    string narration = $"Advance Received for Party Hall Booking #{ph.BookingNo} — {ph.Guest?.Name ?? "Guest"}";
                     if (!db.JournalVouchers.Any(jv => jv.Narration == narration))
                     {
                         Services.AccountingService.AutoPostAdvancePayment(ph.BookingNo, ph.Guest?.Name ?? "Guest", ph.AdvanceAmount, ph.AdvancePaymentMode, false);
@@ -781,7 +781,7 @@ namespace Rooms.Data
                         string customerName = pay.Invoice.IsCafe ? "Cafe Customer" : (isRoom ? (pay.Invoice.Booking?.Guest?.Name ?? "Guest") : (pay.Invoice.PartyHallBooking?.Guest?.Name ?? "Guest"));
                         string invSource = pay.Invoice.IsCafe ? "Cafe" : (isRoom ? "Room" : "Party Hall");
 
-                        string narration = $"Payment Received for {invSource} Invoice {pay.Invoice.InvoiceNo} - {customerName}";
+                        string narration = $"Payment Received — {invSource} Invoice #{pay.Invoice.InvoiceNo} — {customerName}";
                         if (!db.JournalVouchers.Any(jv => jv.Narration == narration))
                         {
                             Services.AccountingService.AutoPostInvoicePayment(pay.Invoice.InvoiceNo, customerName, pay.Amount, pay.PaymentMode, isRoom, pay.AccountId, pay.Invoice.IsCafe);

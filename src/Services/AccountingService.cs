@@ -18,12 +18,13 @@ namespace Rooms.Services
             // months. The month in the number is only a label, so it does not restart the count.
             // For example, the 12th Receipt posted in March 2024 gives RV2024030012.
             var count = db.JournalVouchers.Count(jv => jv.VoucherType == voucherType) + 1;
-            // Any type without its own prefix, including "Journal" and "Sale", gets "JV".
+            // Any type without its own prefix, including "Journal", gets "JV".
             string prefix = voucherType switch
             {
                 "Payment" => "PV",
                 "Receipt" => "RV",
                 "Contra" => "CV",
+                "Sale" => "SV",
                 _ => "JV"
             };
             // D4 pads to four digits; from 10000 onward the number simply grows longer.
@@ -246,7 +247,7 @@ namespace Rooms.Services
             
             // Query all entries up to asOfDate in one go
             var entriesQuery = db.JournalEntries
-                .Where(je => je.Voucher.VoucherDate <= asOfDate);
+                .Where(je => je.Voucher.VoucherDate <= asOfDate && !je.Voucher.IsVoided);
 
             // Sums are grouped in the database and keyed by AccountId; accounts without entries
             // are simply absent and are read as zero below.
@@ -319,7 +320,7 @@ namespace Rooms.Services
 
             // Get journal totals per account within the date range
             var journalSums = db.JournalEntries
-                .Where(je => je.Voucher.VoucherDate >= fromDate && je.Voucher.VoucherDate <= toDate)
+                .Where(je => je.Voucher.VoucherDate >= fromDate && je.Voucher.VoucherDate <= toDate && !je.Voucher.IsVoided)
                 .GroupBy(je => je.AccountId)
                 .Select(g => new { AccountId = g.Key, DrTotal = g.Sum(je => je.DrAmount), CrTotal = g.Sum(je => je.CrAmount) })
                 .ToDictionary(x => x.AccountId);
@@ -389,7 +390,7 @@ namespace Rooms.Services
             var allGroups = db.AccountGroups.AsNoTracking().ToDictionary(g => g.Id);
 
             var journalSums = db.JournalEntries
-                .Where(je => je.Voucher.VoucherDate <= asOfDate)
+                .Where(je => je.Voucher.VoucherDate <= asOfDate && !je.Voucher.IsVoided)
                 .GroupBy(je => je.AccountId)
                 .Select(g => new { AccountId = g.Key, DrTotal = g.Sum(je => je.DrAmount), CrTotal = g.Sum(je => je.CrAmount) })
                 .ToDictionary(x => x.AccountId);
@@ -517,8 +518,8 @@ namespace Rooms.Services
                 opBal += acc.OpeningBalance * (acc.OpeningType == "Dr" ? 1 : -1);
             }
 
-            decimal priorDr = db.JournalEntries.Where(je => targetAccountIds.Contains(je.AccountId) && je.Voucher.VoucherDate < fromDate).Sum(je => je.DrAmount);
-            decimal priorCr = db.JournalEntries.Where(je => targetAccountIds.Contains(je.AccountId) && je.Voucher.VoucherDate < fromDate).Sum(je => je.CrAmount);
+            decimal priorDr = db.JournalEntries.Where(je => targetAccountIds.Contains(je.AccountId) && je.Voucher.VoucherDate < fromDate && !je.Voucher.IsVoided).Sum(je => je.DrAmount);
+            decimal priorCr = db.JournalEntries.Where(je => targetAccountIds.Contains(je.AccountId) && je.Voucher.VoucherDate < fromDate && !je.Voucher.IsVoided).Sum(je => je.CrAmount);
 
             opBal += (priorDr - priorCr);
 
@@ -527,7 +528,7 @@ namespace Rooms.Services
                 .Include(je => je.Voucher)
                     .ThenInclude(v => v.Entries)
                         .ThenInclude(e => e.Account)
-                .Where(je => targetAccountIds.Contains(je.AccountId) && je.Voucher.VoucherDate >= fromDate && je.Voucher.VoucherDate <= toDate)
+                .Where(je => targetAccountIds.Contains(je.AccountId) && je.Voucher.VoucherDate >= fromDate && je.Voucher.VoucherDate <= toDate && !je.Voucher.IsVoided)
                 .OrderBy(je => je.Voucher.VoucherDate)
                 .ToList();
 
@@ -593,8 +594,8 @@ namespace Rooms.Services
                 decimal opBal = acc.OpeningBalance * (acc.OpeningType == "Dr" ? 1 : -1);
                 // Opening cash and bank is the stored opening balance plus all movement before
                 // fromDate, summed for each account, with one pair of queries per account.
-                decimal priorDr = db.JournalEntries.Where(je => je.AccountId == acc.Id && je.Voucher.VoucherDate < fromDate).Sum(je => je.DrAmount);
-                decimal priorCr = db.JournalEntries.Where(je => je.AccountId == acc.Id && je.Voucher.VoucherDate < fromDate).Sum(je => je.CrAmount);
+                decimal priorDr = db.JournalEntries.Where(je => je.AccountId == acc.Id && je.Voucher.VoucherDate < fromDate && !je.Voucher.IsVoided).Sum(je => je.DrAmount);
+                decimal priorCr = db.JournalEntries.Where(je => je.AccountId == acc.Id && je.Voucher.VoucherDate < fromDate && !je.Voucher.IsVoided).Sum(je => je.CrAmount);
                 opening += (opBal + priorDr - priorCr);
             }
             report.OpeningCashBank = opening;
@@ -605,7 +606,7 @@ namespace Rooms.Services
                 .Include(je => je.Voucher)
                     .ThenInclude(v => v.Entries)
                         .ThenInclude(e => e.Account)
-                .Where(je => cbIds.Contains(je.AccountId) && je.Voucher.VoucherDate >= fromDate && je.Voucher.VoucherDate <= toDate)
+                .Where(je => cbIds.Contains(je.AccountId) && je.Voucher.VoucherDate >= fromDate && je.Voucher.VoucherDate <= toDate && !je.Voucher.IsVoided)
                 .ToList();
 
             var recGroup = new Dictionary<string, decimal>();
@@ -714,6 +715,7 @@ namespace Rooms.Services
                     VoucherType = "Receipt",
                     VoucherDate = DateTime.Now,
                     Narration = $"Advance Received for {(isRoomBooking ? "Room" : "Party Hall")} Booking #{bookingNo} — {guestName}",
+                    IsPosted = true,
                     TotalAmount = amount,
                     CreatedAt = DateTime.Now
                 };
@@ -765,6 +767,7 @@ namespace Rooms.Services
                     VoucherType = "Receipt",
                     VoucherDate = DateTime.Now,
                     Narration = $"Client Advance Received for Project #{projectNo} — {clientName}",
+                    IsPosted = true,
                     TotalAmount = amount,
                     CreatedAt = DateTime.Now
                 };
@@ -816,10 +819,11 @@ namespace Rooms.Services
                 var accService = new AccountingService();
                 var voucher = new JournalVoucher
                 {
-                    VoucherNo = accService.GenerateVoucherNo("Journal"),
+                    VoucherNo = accService.GenerateVoucherNo("Sale"),
                     VoucherType = "Sale",
                     VoucherDate = DateTime.Now,
                     Narration = $"Sale Invoice #{invoiceNo} — {guestName}",
+                    IsPosted = true,
                     TotalAmount = netAmount,
                     CreatedAt = DateTime.Now
                 };
@@ -930,6 +934,7 @@ namespace Rooms.Services
                     VoucherType = "Receipt",
                     VoucherDate = DateTime.Now,
                     Narration = $"Payment Received — {(isCafe ? "Cafe" : (isRoomBooking ? "Room" : "Party Hall"))} Invoice #{invoiceNo} — {guestName}",
+                    IsPosted = true,
                     TotalAmount = amount,
                     CreatedAt = DateTime.Now
                 };
@@ -980,6 +985,7 @@ namespace Rooms.Services
                     VoucherType = "Payment",
                     VoucherDate = DateTime.Now,
                     Narration = $"Refund / Reversal of Advance for {(isRoomBooking ? "Room" : "Party Hall")} Booking {bookingNo} - {guestName}",
+                    IsPosted = true,
                     TotalAmount = amount,
                     CreatedByUserId = null,
                     CreatedAt = DateTime.Now
@@ -1022,7 +1028,7 @@ namespace Rooms.Services
                 .Include(v => v.Entries)
                     .ThenInclude(e => e.Account)
                         .ThenInclude(a => a.Group)
-                .Where(v => v.VoucherDate >= from && v.VoucherDate <= to && v.IsPosted)
+                .Where(v => v.VoucherDate >= from && v.VoucherDate <= to && v.IsPosted && !v.IsVoided)
                 .OrderBy(v => v.VoucherDate)
                 .ToList();
 

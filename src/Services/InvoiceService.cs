@@ -284,7 +284,7 @@ namespace Rooms.Services
             // Post payment to accounting
             bool isRoom = invoice.BookingId.HasValue;
             string guestName = isRoom ? (invoice.Booking?.Guest?.Name ?? "Guest") : (invoice.PartyHallBooking?.Guest?.Name ?? "Guest");
-            AccountingService.AutoPostInvoicePayment(invoice.InvoiceNo, guestName, amount, mode, isRoom, accountId, false);
+            AccountingService.AutoPostInvoicePayment(invoice.InvoiceNo, guestName, amount, mode, isRoom, accountId, invoice.IsCafe);
         }
 
         public void ApplyTaxAndDiscount(int invoiceId, decimal taxPercent, string taxMode,

@@ -1,3 +1,4 @@
+using Rooms.Data;
 using Rooms.Models;
 using Rooms.Services;
 
@@ -76,5 +77,51 @@ public class AccountingTests : TestDb
         _accounts.SaveGroup(empty);
         _accounts.DeleteGroup(empty.Id);
         Assert.DoesNotContain(_accounts.GetAllGroups(), g => g.Id == empty.Id);
+    }
+
+    [Fact]
+    public void VoidedVoucherIsLeftOutOfEveryReport()
+    {
+        var today = DateTime.Today;
+        Post("Receipt", "Cash", "Room Booking Income", 1000, today);
+        var laundry = Post("Payment", "Laundry Expense", "Cash", 300, today);
+        using (var db = new AppDbContext())
+        {
+            var v = db.JournalVouchers.Find(laundry.Id)!;
+            v.IsVoided = true;
+            v.VoidedAt = DateTime.Now;
+            db.SaveChanges();
+        }
+        var (from, to) = (today.AddDays(-1), today.AddDays(1));
+
+        Assert.Equal(1000, _accounts.GetTrialBalance(to).Single(t => t.AccountName == "Cash").DrAmount);
+        Assert.Equal(0, _accounts.GetProfitAndLoss(from, to).TotalExpenses);
+        Assert.Equal(1000, _accounts.GetBalanceSheet(to).TotalAssets);
+        Assert.Single(_accounts.GetCashOrBankFlow("Cash", from, to));
+        Assert.Equal(0, _accounts.GetReceiptsPayments(from, to).TotalPayments);
+        Assert.Equal(0, _accounts.GetDailySummary(from, to).TotalExpenses);
+    }
+
+    [Fact]
+    public void AutomaticSaleVouchersGetTheirOwnNumbersAndShowInTheDailySummary()
+    {
+        var bookings = new BookingService();
+        var invoices = new InvoiceService();
+        var guest = bookings.SaveGuest(new Guest { Name = "Irfan Ali" });
+        foreach (var room in bookings.GetAllRooms().Where(r => r.RatePerDay == 1500m))
+        {
+            var booking = bookings.CreateBooking(new Booking { GuestId = guest.Id, RoomId = room.Id, CheckIn = DateTime.Today, CheckOut = DateTime.Today.AddDays(1) });
+            invoices.GenerateInvoiceFromBooking(booking.Id);
+        }
+        var journal = Post("Journal", "Cash", "Room Booking Income", 50, DateTime.Today);
+
+        var numbers = _accounts.GetAllVouchers().Select(v => v.VoucherNo).ToList();
+        Assert.Equal(3, numbers.Distinct().Count());
+        Assert.Equal(2, numbers.Count(n => n.StartsWith("SV")));
+
+        var summary = _accounts.GetDailySummary(DateTime.Today, DateTime.Today.AddDays(1));
+        Assert.Equal(3050, summary.TotalIncome);
+        Assert.Equal(3, summary.TotalTransactionsCount);
+        Assert.Contains(summary.Items, i => i.VoucherNo == journal.VoucherNo);
     }
 }

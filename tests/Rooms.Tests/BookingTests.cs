@@ -1,3 +1,4 @@
+using Rooms.Data;
 using Rooms.Models;
 using Rooms.Services;
 
@@ -73,5 +74,24 @@ public class BookingTests : TestDb
 
         Assert.False(result.Success);
         Assert.Equal("CheckedIn", _bookings.GetBookingById(booking.Id)!.Status);
+    }
+
+    [Fact]
+    public void StartUpLedgerSyncPostsOnlyWhatWasNeverPosted()
+    {
+        var booking = Book(_bookings.GetAllRooms().First().Id, DateTime.Today.AddDays(1), 2, advance: 1000);
+        using (var db = new AppDbContext())
+        {
+            db.Bookings.Find(booking.Id)!.AdvanceAmount = 1500;
+            var guest = db.Guests.First();
+            db.Bookings.Add(new Booking { BookingNo = "BK-OLD", GuestId = guest.Id, RoomId = _bookings.GetAllRooms().Last().Id,
+                CheckIn = DateTime.Today, CheckOut = DateTime.Today.AddDays(1), AdvanceAmount = 400 });
+            db.SaveChanges();
+        }
+
+        DatabaseInitializer.SyncExistingPaymentsToLedger();
+        DatabaseInitializer.SyncExistingPaymentsToLedger();
+
+        Assert.Equal(1400, _accounts.GetAccountBalance(AccountId("Cash")));
     }
 }

@@ -111,4 +111,17 @@ public class CafeSaleTests : TestDb
         Assert.Contains(_invoices.GetInvoiceById(roomInvoice.Id).Items, i => i.Description.Contains(sale.InvoiceNo) && i.Amount == 240);
         Assert.Equal("Paid", _invoices.GetInvoiceById(sale.Id).Status);
     }
+
+    [Fact]
+    public void PaymentTakenLaterOnACafeOrderIsBookedToCafeRevenue()
+    {
+        var sale = Order(240, 0);
+        _invoices.SavePOSInvoice(sale);
+
+        _invoices.AddPayment(sale.Id, 240, "Cash", "", "", null);
+
+        Assert.Equal("Paid", _invoices.GetInvoiceById(sale.Id).Status);
+        Assert.Equal(-240, _accounts.GetAccountBalance(AccountId("Cafe Revenue")));
+        Assert.Equal(0, _accounts.GetAccountBalance(AccountId("Accounts Receivable")));
+    }
 }

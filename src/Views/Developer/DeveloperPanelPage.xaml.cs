@@ -663,10 +663,9 @@ namespace Rooms.Views.Developer
                 string targetProvider = _settings.WhatsappApiProvider ?? "DirectWeb";
                 foreach (ComboBoxItem item in CmbWhatsappProvider.Items)
                 {
-                    // The saved provider is matched by substring in the display text. The stored
-                    // "MetaCloudAPI" does not appear in "Meta Cloud API", so that provider falls
-                    // back to whatever was selected before.
-                    if (item.Content?.ToString()?.Contains(targetProvider, StringComparison.OrdinalIgnoreCase) == true)
+                    // The saved provider is matched by substring in the display text with its
+                    // spaces removed, so the stored "MetaCloudAPI" finds "Meta Cloud API".
+                    if (item.Content?.ToString()?.Replace(" ", "").Contains(targetProvider, StringComparison.OrdinalIgnoreCase) == true)
                     {
                         CmbWhatsappProvider.SelectedItem = item;
                         break;
@@ -724,7 +723,7 @@ namespace Rooms.Views.Developer
                 string connStr = _settings.DbConnectionString ?? "";
                 if (TxtDbConnection != null) TxtDbConnection.Text = connStr;
 
-                if (connStr.Contains("Server=", StringComparison.OrdinalIgnoreCase))
+                if (connStr.Contains("Server=", StringComparison.OrdinalIgnoreCase) || connStr.Contains("Data Source=", StringComparison.OrdinalIgnoreCase))
                 {
                     // The string is split on ';' and then on '=', and only pairs with exactly one
                     // '=' are kept. A value that itself contains '=' or ';' is dropped, and its
@@ -735,7 +734,7 @@ namespace Rooms.Views.Developer
                         .Where(p => p.Length == 2)
                         .ToDictionary(p => p[0].Trim(), p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
 
-                    if (dict.TryGetValue("Server", out string? serverWithPort))
+                    if (dict.TryGetValue("Server", out string? serverWithPort) || dict.TryGetValue("Data Source", out serverWithPort))
                     {
                         if (serverWithPort.Contains(","))
                         {
@@ -749,7 +748,7 @@ namespace Rooms.Views.Developer
                             if (TxtDbPort != null) TxtDbPort.Text = "1433";
                         }
                     }
-                    if (dict.TryGetValue("Database", out string? db))
+                    if (dict.TryGetValue("Database", out string? db) || dict.TryGetValue("Initial Catalog", out db))
                     {
                         if (TxtDbName != null) TxtDbName.Text = db;
                     }
@@ -764,8 +763,8 @@ namespace Rooms.Views.Developer
                 }
                 else
                 {
-                    // A connection string without "Server=" leaves the boxes showing the local
-                    // SQLEXPRESS defaults.
+                    // A connection string without "Server=" or "Data Source=" leaves the boxes
+                    // showing the local SQLEXPRESS defaults.
                     if (TxtDbServerIp != null) TxtDbServerIp.Text = ".\\SQLEXPRESS";
                     if (TxtDbPort != null) TxtDbPort.Text = "1433";
                     if (TxtDbName != null) TxtDbName.Text = "RoomsBookingDB";

@@ -19,7 +19,7 @@ namespace Rooms.Views.Invoices
             // The default range runs from the first of the current month to today.
             DpFrom.SelectedDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
             DpTo.SelectedDate = DateTime.Today;
-            LoadData();
+            BtnFilter_Click(this, new RoutedEventArgs());
             SetupAutoRefreshTimer();
         }
 
@@ -29,7 +29,7 @@ namespace Rooms.Views.Invoices
             {
                 Interval = TimeSpan.FromSeconds(25)
             };
-            _autoRefreshTimer.Tick += (s, e) => LoadData();
+            _autoRefreshTimer.Tick += (s, e) => BtnFilter_Click(this, new RoutedEventArgs());
             _autoRefreshTimer.Start();
 
             // Stopping the timer on Unloaded keeps ticks from querying the database after the page

@@ -24,6 +24,11 @@ namespace Rooms.Views.Whatsapp
     public partial class WhatsappPage : System.Windows.Controls.Page
     {
         /// <summary>
+        /// The verify token used while the setting is blank; start-up's listener uses it too.
+        /// </summary>
+        public const string DefaultVerifyToken = "jalsazo_secret_token_2026";
+
+        /// <summary>
         /// Settings are re-read from SettingsManager in many handlers before use, so this field
         /// holds the most recent load rather than a value kept for the page's lifetime.
         /// </summary>

@@ -168,10 +168,8 @@ namespace QuestPDF.Infrastructure
 
     internal sealed class Image : Element
     {
-        public string FilePath = string.Empty;
-        private XImage? _image;
-
-        private XImage Picture => _image ??= XImage.FromFile(FilePath);
+        // Loaded when the call is made, so a file that cannot be read fails at the caller.
+        public required XImage Picture { get; init; }
 
         public override float Measure(RenderContext ctx, float width) => (float)(width * Picture.PixelHeight / Math.Max(1, Picture.PixelWidth));
 

@@ -228,7 +228,7 @@ namespace QuestPDF.Fluent
         public static IContainer AlignRight(this IContainer container) => Wrap(container, new Alignment());
         public static IContainer AlignCenter(this IContainer container) => Wrap(container, new Alignment { Center = true });
 
-        public static void Image(this IContainer container, string filePath) => Slot(container).Fill(new Image { FilePath = filePath });
+        public static void Image(this IContainer container, string filePath) => Slot(container).Fill(new Image { Picture = XImage.FromFile(filePath) });
 
         public static LineDescriptor LineHorizontal(this IContainer container, float thickness) =>
             new(Slot(container).Fill(new Line { Thickness = thickness }));

@@ -45,7 +45,7 @@ public class AuthAndSettingsTests : TestDb
         Assert.True(SettingsManager.SettingsFileExists());
 
         loaded.IsDbConfigured = true;
-        loaded.DbConnectionString = "Server=127.0.0.1,1;Database=RoomsBookingDB;Connect Timeout=1";
+        loaded.DbConnectionString = "Server=localhost,1;Database=RoomsBookingDB;Connect Timeout=1";
         SettingsManager.Save(loaded);
         SettingsManager.ClearCache();
         Assert.Equal("Lakeview Inn", SettingsManager.Load().CompanyName);

@@ -309,9 +309,10 @@ namespace QuestPDF.Infrastructure
             var widths = Widths(width);
             float used = Rows(HeaderCells).Sum(r => RowHeight(ctx, r, widths));
             var rows = Rows(Cells);
+            var heights = rows.Select(r => RowHeight(ctx, r, widths)).ToList();
             int fit = 0;
-            while (fit < rows.Count && (used + RowHeight(ctx, rows[fit], widths) <= available + 0.01f || (pageTop && fit == 0)))
-                used += RowHeight(ctx, rows[fit++], widths);
+            while (fit < rows.Count && (used + heights[fit] <= available + 0.01f || (pageTop && fit == 0)))
+                used += heights[fit++];
 
             if (fit == rows.Count) return (this, null);
             if (fit == 0 && !pageTop) return (null, this);

@@ -59,7 +59,7 @@ namespace Rooms.Data
                 e.Property(p => p.OriginalFileName).HasMaxLength(500);
                 e.Property(p => p.Remarks).HasMaxLength(500);
             });
-            modelBuilder.Entity<Booking>().ToTable("ARC_Bookings");
+            modelBuilder.Entity<Booking>().ToTable("ARC_Bookings").Property(b => b.Status).HasMaxLength(50);
             modelBuilder.Entity<PartyHallBooking>().ToTable("ARC_PartyHallBookings");
             modelBuilder.Entity<Invoice>(e =>
             {
@@ -73,6 +73,7 @@ namespace Rooms.Data
             {
                 e.ToTable("ARC_JournalVouchers");
                 e.Property(v => v.VoidReason).HasMaxLength(500);
+                e.Property(v => v.VoucherType).HasMaxLength(50);
                 e.HasMany(v => v.Entries).WithOne(je => je.Voucher).HasForeignKey(je => je.VoucherId);
                 e.HasOne<JournalVoucher>().WithMany().HasForeignKey(v => v.ReversalOfVoucherId)
                     .HasConstraintName("FK_JournalVouchers_ReversalOf");

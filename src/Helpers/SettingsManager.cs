@@ -86,23 +86,20 @@ namespace Rooms.Helpers
             _cached = settings;
             if (!settings.IsDbConfigured) return;
 
-            try
+            // A failed database write is thrown to the caller, which reports it.
+            using var conn = new SqlConnection(DatabaseConnectionHelper.NormalizeConnectionString(settings.DbConnectionString));
+            conn.Open();
+            foreach (var pair in JsonSerializer.SerializeToNode(settings)!.AsObject())
             {
-                using var conn = new SqlConnection(DatabaseConnectionHelper.NormalizeConnectionString(settings.DbConnectionString));
-                conn.Open();
-                foreach (var pair in JsonSerializer.SerializeToNode(settings)!.AsObject())
-                {
-                    if (LocalOnlyKeys.Contains(pair.Key)) continue;
-                    using var cmd = conn.CreateCommand();
-                    cmd.CommandText = @"
-                        UPDATE ARC_SystemSettings SET SettingValue = @value WHERE SettingKey = @key;
-                        IF @@ROWCOUNT = 0 INSERT INTO ARC_SystemSettings (SettingKey, SettingValue) VALUES (@key, @value);";
-                    cmd.Parameters.AddWithValue("@key", pair.Key);
-                    cmd.Parameters.AddWithValue("@value", pair.Value?.ToJsonString() ?? "null");
-                    cmd.ExecuteNonQuery();
-                }
+                if (LocalOnlyKeys.Contains(pair.Key)) continue;
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = @"
+                    UPDATE ARC_SystemSettings SET SettingValue = @value WHERE SettingKey = @key;
+                    IF @@ROWCOUNT = 0 INSERT INTO ARC_SystemSettings (SettingKey, SettingValue) VALUES (@key, @value);";
+                cmd.Parameters.AddWithValue("@key", pair.Key);
+                cmd.Parameters.AddWithValue("@value", pair.Value?.ToJsonString() ?? "null");
+                cmd.ExecuteNonQuery();
             }
-            catch { }
         }
 
         public static void ClearCache()

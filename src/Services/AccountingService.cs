@@ -61,9 +61,10 @@ namespace Rooms.Services
         {
             using var db = new AppDbContext();
             // Id 0 marks a new row; any other Id is attached and every column is overwritten from
-            // the object passed in.
+            // the object passed in. Only the group itself is attached, so a loaded ParentGroup
+            // cannot reset ParentGroupId.
             if (group.Id == 0) db.AccountGroups.Add(group);
-            else db.AccountGroups.Update(group);
+            else db.Entry(group).State = EntityState.Modified;
             db.SaveChanges();
         }
 
@@ -99,7 +100,7 @@ namespace Rooms.Services
         {
             using var db = new AppDbContext();
             if (account.Id == 0) db.Accounts.Add(account);
-            else db.Accounts.Update(account);
+            else db.Entry(account).State = EntityState.Modified; // a loaded Group must not reset GroupId
             db.SaveChanges();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
@@ -124,6 +125,12 @@ namespace Rooms.Services
                     result.ExpirationDate = DateTime.MaxValue;
                     result.Message = "Lifetime license activated on this computer.";
                 }
+                else if (data.Mode == LicenseMode.ExpiryKey && data.ActivationKey != GenerateExpiryKey(hardwareId, data.ExpiryDate))
+                {
+                    // A licence file copied from another computer carries that computer's key.
+                    result.Type = LicenseType.Expired;
+                    result.Message = "The license key does not belong to this computer. Please activate a license key to continue.";
+                }
                 else if (now < data.ExpiryDate)
                 {
                     result.Type = LicenseType.Trial;
@@ -207,7 +214,7 @@ namespace Rooms.Services
             "LIFE-" + Signature($"{hardwareId}|LIFETIME");
 
         public static string GenerateExpiryKey(string hardwareId, DateTime expiryDate) =>
-            $"EXP-{expiryDate:yyyyMMdd}-" + Signature($"{hardwareId}|EXPIRY|{expiryDate:yyyyMMdd}");
+            $"EXP-{expiryDate.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}-" + Signature($"{hardwareId}|EXPIRY|{expiryDate.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}");
 
         /// <summary>
         /// The date is taken at midnight: from that moment the licence reads Expired. Any lifetime

@@ -320,10 +320,11 @@ public class ReportService
 
     public string GenerateLedgerPdf(int accountId, DateTime fromDate, DateTime toDate, string accountName, System.Collections.Generic.List<AccountingService.LedgerEntry> entries, decimal closingBalance, string closingType)
     {
-        // Only spaces in the account name are replaced. The name carries the start date but not
-        // the end date, so two statements for the same account and start date overwrite each
-        // other.
-        string filePath = Path.Combine(Path.GetTempPath(), $"Ledger_{accountName.Replace(" ", "_")}_{fromDate:yyyyMMdd}.pdf");
+        // Spaces and every character a file name cannot hold, such as "/", become "_". The name
+        // carries the start date but not the end date, so two statements for the same account and
+        // start date overwrite each other.
+        string safeName = string.Concat(accountName.Select(c => c == ' ' || Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        string filePath = Path.Combine(Path.GetTempPath(), $"Ledger_{safeName}_{fromDate:yyyyMMdd}.pdf");
         var settings = SettingsManager.Load();
 
         Document.Create(container =>

@@ -62,6 +62,21 @@ public class AccountingTests : TestDb
     }
 
     [Fact]
+    public void AccountAndGroupMovedToAnotherGroupAreStored()
+    {
+        var fixedAssets = _accounts.GetAllGroups().Single(g => g.GroupName == "Fixed Assets");
+        var cash = _accounts.GetAllAccounts().Single(a => a.AccountName == "Cash");
+        cash.GroupId = fixedAssets.Id;
+        _accounts.SaveAccount(cash);
+        Assert.Equal(fixedAssets.Id, _accounts.GetAllAccounts().Single(a => a.AccountName == "Cash").GroupId);
+
+        var cashAndBank = _accounts.GetRootGroups().SelectMany(g => g.SubGroups).Single(g => g.GroupName == "Cash & Bank");
+        cashAndBank.ParentGroupId = fixedAssets.Id;
+        _accounts.SaveGroup(cashAndBank);
+        Assert.Equal(fixedAssets.Id, _accounts.GetAllGroups().Single(g => g.GroupName == "Cash & Bank").ParentGroupId);
+    }
+
+    [Fact]
     public void SystemAndNonEmptyGroupsAreNotDeleted()
     {
         var cashAndBank = _accounts.GetAllGroups().Single(g => g.GroupName == "Cash & Bank");

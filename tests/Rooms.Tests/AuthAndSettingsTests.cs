@@ -31,7 +31,7 @@ public class AuthAndSettingsTests : TestDb
     }
 
     [Fact]
-    public void SavedSettingsComeBackAndAnUnreachableDatabaseLeavesTheFileInForce()
+    public void SavedSettingsComeBackAndAFailedDatabaseWriteIsThrownWithTheFileInForce()
     {
         var settings = SettingsManager.Load();
         settings.CompanyName = "Lakeview Inn";
@@ -42,11 +42,10 @@ public class AuthAndSettingsTests : TestDb
         var loaded = SettingsManager.Load();
         Assert.Equal("Lakeview Inn", loaded.CompanyName);
         Assert.False(loaded.Roles.Single(r => r.RoleName == "Cashier").Visibility.ShowUsersModule);
-        Assert.True(SettingsManager.SettingsFileExists());
 
         loaded.IsDbConfigured = true;
         loaded.DbConnectionString = "Server=localhost,1;Database=RoomsBookingDB;Connect Timeout=1";
-        SettingsManager.Save(loaded);
+        Assert.ThrowsAny<Microsoft.Data.SqlClient.SqlException>(() => SettingsManager.Save(loaded));
         SettingsManager.ClearCache();
         Assert.Equal("Lakeview Inn", SettingsManager.Load().CompanyName);
         Assert.Equal(loaded.DbConnectionString, SettingsManager.LoadLocal().DbConnectionString);

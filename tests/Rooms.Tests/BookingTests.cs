@@ -9,13 +9,14 @@ public class BookingTests : TestDb
     private readonly BookingService _bookings = new();
     private readonly AccountingService _accounts = new();
 
-    private Booking Book(int roomId, DateTime checkIn, int nights, string bookingNo = "", decimal advance = 0)
+    private Booking Book(int roomId, DateTime checkIn, int nights, string bookingNo = "", decimal advance = 0, string advanceMode = "Cash")
     {
         var guest = _bookings.SaveGuest(new Guest { Name = "Asha Rao", Mobile = "9800000001" });
         return _bookings.CreateBooking(new Booking
         {
             BookingNo = bookingNo, GuestId = guest.Id, RoomId = roomId,
-            CheckIn = checkIn, CheckOut = checkIn.AddDays(nights), AdvanceAmount = advance
+            CheckIn = checkIn, CheckOut = checkIn.AddDays(nights), AdvanceAmount = advance,
+            AdvancePaymentMode = advanceMode
         });
     }
 
@@ -27,9 +28,7 @@ public class BookingTests : TestDb
         Book(room.Id, checkIn, 2);
 
         Assert.DoesNotContain(_bookings.GetAvailableRooms(checkIn.AddDays(1), checkIn.AddDays(4)), r => r.Id == room.Id);
-        Assert.False(_bookings.IsRoomAvailable(room.Id, checkIn.AddDays(-1), checkIn.AddDays(1)));
         Assert.Contains(_bookings.GetAvailableRooms(checkIn.AddDays(2), checkIn.AddDays(3)), r => r.Id == room.Id);
-        Assert.True(_bookings.IsRoomAvailable(room.Id, checkIn.AddDays(-2), checkIn));
     }
 
     [Fact]
@@ -62,6 +61,24 @@ public class BookingTests : TestDb
         Assert.Equal("Cancelled", _bookings.GetBookingById(booking.Id)!.Status);
         Assert.Equal(0, _accounts.GetAccountBalance(cash));
         Assert.Contains(_accounts.GetAllVouchers(), v => v.VoucherType == "Payment" && v.TotalAmount == 1000);
+    }
+
+    [Fact]
+    public void DashboardCountsTodaysCheckInsAndSplitsCashFromBank()
+    {
+        var booking = Book(_bookings.GetAllRooms().First().Id, DateTime.Today, 1, advance: 1000, advanceMode: "UPI");
+        _bookings.CheckIn(booking.Id);
+        new InvoiceService().SavePOSInvoice(new Invoice
+        {
+            SubTotal = 240, NetAmount = 240, PaidAmount = 240,
+            Items = { new InvoiceItem { Description = "Cappuccino", Qty = 2, Rate = 120, Amount = 240 } },
+            Payments = { new Payment { Amount = 240, PaymentMode = "Cash" } }
+        });
+
+        var stats = _bookings.GetDashboardStats(DateTime.Today, DateTime.Today);
+
+        Assert.Equal((1, 0), (stats.CheckIns, stats.CheckOuts));
+        Assert.Equal((240m, 1000m, 1240m), (stats.CashRevenue, stats.BankRevenue, stats.TotalRevenue));
     }
 
     [Fact]

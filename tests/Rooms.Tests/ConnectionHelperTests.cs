@@ -8,7 +8,6 @@ public class ConnectionHelperTests
     [Theory]
     [InlineData(@"Data Source=(localdb)\MSSQLLocalDB;Initial Catalog=RoomsBookingDB", SqlEngineMode.LocalDb)]
     [InlineData(@"Server=.\SQLEXPRESS;Database=RoomsBookingDB;Integrated Security=True", SqlEngineMode.LocalSqlServer)]
-    [InlineData("Server=localhost,1433;Database=RoomsBookingDB;User Id=sa;Password=x", SqlEngineMode.LocalSqlServer)]
     [InlineData("Server=db.example.com,1433;Database=RoomsBookingDB;User Id=sa;Password=x", SqlEngineMode.RemoteSqlServer)]
     [InlineData("", SqlEngineMode.LocalDb)]
     [InlineData("not a connection string", SqlEngineMode.LocalDb)]

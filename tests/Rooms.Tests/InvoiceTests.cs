@@ -63,6 +63,21 @@ public class InvoiceTests : TestDb
         Assert.Equal("Unpaid", invoice.Status);
         Assert.Equal(invoice.Id, _invoices.GenerateInvoiceFromBooking(invoice.BookingId!.Value).Id);
     }
+
+    [Fact]
+    public void UpdatedTaxAndDiscountRecomputeTheTotalsAndTheStatus()
+    {
+        TaxSettings(0, "Exclusive");
+        var invoice = _invoices.GenerateInvoiceFromBooking(TwoNightBooking(advance: 500));
+
+        _invoices.ApplyTaxAndDiscount(invoice.Id, 18, "Exclusive", 100);
+        var exclusive = _invoices.GetInvoiceById(invoice.Id);
+        Assert.Equal((540m, 3440m, 2940m, "PartialPaid"), (exclusive.TaxAmount, exclusive.NetAmount, exclusive.BalanceDue, exclusive.Status));
+
+        _invoices.ApplyTaxAndDiscount(invoice.Id, 12, "Inclusive", 2500);
+        var inclusive = _invoices.GetInvoiceById(invoice.Id);
+        Assert.Equal((321.43m, 500m, 0m, "Paid"), (Math.Round(inclusive.TaxAmount, 2), inclusive.NetAmount, inclusive.BalanceDue, inclusive.Status));
+    }
 }
 
 public class CafeSaleTests : TestDb

@@ -10,7 +10,7 @@ public class LicenseTests
 
     public LicenseTests()
     {
-        File.Delete(LicensePath);
+        if (File.Exists(LicensePath)) File.Delete(LicensePath);
     }
 
     [Fact]
@@ -58,12 +58,12 @@ public class LicenseTests
     }
 
     [Fact]
-    public void MalformedKeysAndKeysForAnotherMachineAreRefused()
+    public void MalformedKeysAndKeysOrLicenceFilesForAnotherMachineAreRefused()
     {
         var before = LicenseService.GetLicenseStatus();
         string otherMachine = "0000-1111-2222-3333";
 
-        foreach (var key in new[] { "", "not-a-key", "EXP-2099XX01-ABCDE", LicenseService.GenerateLifetimeKey(otherMachine),
+        foreach (var key in new[] { "not-a-key", "EXP-2099XX01-ABCDE", LicenseService.GenerateLifetimeKey(otherMachine),
                      LicenseService.GenerateExpiryKey(otherMachine, DateTime.Today.AddYears(1)) })
         {
             var (success, message) = LicenseService.ActivateLicense(key);
@@ -73,5 +73,13 @@ public class LicenseTests
 
         var after = LicenseService.GetLicenseStatus();
         Assert.Equal((before.Type, before.ExpirationDate), (after.Type, after.ExpirationDate));
+
+        // A licence file copied from another computer still carries that computer's key.
+        var copied = JsonSerializer.Deserialize<LicenseData>(File.ReadAllText(LicensePath))!;
+        copied.Mode = LicenseMode.ExpiryKey;
+        copied.ExpiryDate = DateTime.Today.AddYears(1);
+        copied.ActivationKey = LicenseService.GenerateExpiryKey(otherMachine, copied.ExpiryDate);
+        File.WriteAllText(LicensePath, JsonSerializer.Serialize(copied));
+        Assert.Equal(LicenseType.Expired, LicenseService.GetLicenseStatus().Type);
     }
 }

@@ -32,9 +32,9 @@ public partial class AccountGroupPage : Page
         if (_selectedGroup != null)
         {
             TxtGroupName.Text = _selectedGroup.GroupName;
-            // Looked up in a fresh list, so the match is by Id, not by reference to an item in the
-            // combo's source; a root group with a null parent leaves the combo empty.
-            CmbParent.SelectedItem = _service.GetAllGroups().FirstOrDefault(g => g.Id == _selectedGroup.ParentGroupId);
+            // Matched by Id among the combo's own items; a root group with a null parent leaves
+            // the combo empty.
+            CmbParent.SelectedItem = CmbParent.Items.Cast<AccountGroup>().FirstOrDefault(g => g.Id == _selectedGroup.ParentGroupId);
             // Any nature other than "Dr" shows as Cr.
             CmbNature.SelectedIndex = _selectedGroup.Nature == "Dr" ? 0 : 1;
         }

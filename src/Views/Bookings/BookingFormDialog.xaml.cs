@@ -50,11 +50,15 @@ namespace Rooms.Views.Bookings
                 TxtExtraBeds.Text = booking.ExtraBeds.ToString();
                 TxtAdvance.Text = booking.AdvanceAmount.ToString();
                 TxtRemarks.Text = booking.Remarks ?? "";
+                CmbPayMode.SelectedItem = CmbPayMode.Items.Cast<ComboBoxItem>().FirstOrDefault(i => i.Content?.ToString() == booking.AdvancePaymentMode) ?? CmbPayMode.SelectedItem;
+                CmbIdProof.SelectedItem = CmbIdProof.Items.Cast<ComboBoxItem>().FirstOrDefault(i => i.Content?.ToString() == booking.Guest?.IdProofType) ?? CmbIdProof.SelectedItem;
                 BtnSave.Content = "💾  Update Booking";
             }
 
             // This runs after the dates are set, so the room list matches the stay being shown.
+            // When editing, the rate box then shows the stored rate of the ticked room.
             LoadAvailableRooms();
+            if (booking != null) RecalculateDefaultRates();
         }
 
         private void LoadAvailableRooms()

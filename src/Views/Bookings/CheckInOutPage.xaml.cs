@@ -17,7 +17,9 @@ public partial class CheckInOutPage : Page
     public CheckInOutPage()
     {
         InitializeComponent();
-        LoadData();
+        // The main window keeps this page for the session, so the lists are reloaded each time
+        // it is shown.
+        Loaded += (s, e) => LoadData();
     }
 
     private void LoadData()

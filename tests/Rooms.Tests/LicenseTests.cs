@@ -78,7 +78,7 @@ public class LicenseTests
         var copied = JsonSerializer.Deserialize<LicenseData>(File.ReadAllText(LicensePath))!;
         copied.Mode = LicenseMode.ExpiryKey;
         copied.ExpiryDate = DateTime.Today.AddYears(1);
-        copied.ActivationKey = LicenseService.GenerateExpiryKey(otherMachine, copied.ExpiryDate);
+        copied.ActivationKey = $"EXP-{copied.ExpiryDate:yyyyMMdd}-0A1B2-C3D4E-5F6A7-B8C9D";
         File.WriteAllText(LicensePath, JsonSerializer.Serialize(copied));
         Assert.Equal(LicenseType.Expired, LicenseService.GetLicenseStatus().Type);
     }

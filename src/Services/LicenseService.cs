@@ -178,7 +178,7 @@ namespace Rooms.Services
                 // Expiry keys read EXP-yyyyMMdd-<signature>.
                 string[] parts = key.Split('-', 3);
                 if (parts.Length == 3 && parts[0] == "EXP"
-                    && DateTime.TryParseExact(parts[1], "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var expiry)
+                    && DateTime.TryParseExact(parts[1], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiry)
                     && key == GenerateExpiryKey(hardwareId, expiry))
                 {
                     if (expiry <= DateTime.Now)
@@ -213,8 +213,11 @@ namespace Rooms.Services
         public static string GenerateLifetimeKey(string hardwareId) =>
             "LIFE-" + Signature($"{hardwareId}|LIFETIME");
 
-        public static string GenerateExpiryKey(string hardwareId, DateTime expiryDate) =>
-            $"EXP-{expiryDate.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}-" + Signature($"{hardwareId}|EXPIRY|{expiryDate.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}");
+        public static string GenerateExpiryKey(string hardwareId, DateTime expiryDate)
+        {
+            string date = expiryDate.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+            return $"EXP-{date}-" + Signature($"{hardwareId}|EXPIRY|{date}");
+        }
 
         /// <summary>
         /// The date is taken at midnight: from that moment the licence reads Expired. Any lifetime

@@ -323,7 +323,7 @@ public class ReportService
         // Spaces and every character a file name cannot hold, such as "/", become "_". The name
         // carries the start date but not the end date, so two statements for the same account and
         // start date overwrite each other.
-        string safeName = string.Concat(accountName.Select(c => c == ' ' || Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        string safeName = string.Join("_", accountName.Split(Path.GetInvalidFileNameChars().Append(' ').ToArray()));
         string filePath = Path.Combine(Path.GetTempPath(), $"Ledger_{safeName}_{fromDate:yyyyMMdd}.pdf");
         var settings = SettingsManager.Load();
 

@@ -77,7 +77,10 @@ namespace Rooms
                     WhatsappWebhookService.Instance.StartListener(port, token);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogCrash("WebhookAutoStart", ex);
+            }
 
             var loginWindow = new LoginWindow();
             this.MainWindow = loginWindow;

@@ -92,7 +92,7 @@ namespace Rooms.Data
             }
             catch 
             { 
-                try { db.Database.EnsureCreated(); } catch { }
+                db.Database.EnsureCreated();
             }
 
             // 3. Add RoomRate column if it is missing (for older versions)
@@ -335,7 +335,7 @@ namespace Rooms.Data
                 db.Database.ExecuteSqlRaw(@"
                     WITH DupJVs AS (
                         SELECT Id, ROW_NUMBER() OVER (
-                            PARTITION BY Narration, TotalAmount, VoucherType 
+                            PARTITION BY Narration, TotalAmount, VoucherType, VoucherDate 
                             ORDER BY Id ASC
                         ) AS RowNum
                         FROM ARC_JournalVouchers
@@ -345,7 +345,7 @@ namespace Rooms.Data
 
                     WITH DupJVs AS (
                         SELECT Id, ROW_NUMBER() OVER (
-                            PARTITION BY Narration, TotalAmount, VoucherType 
+                            PARTITION BY Narration, TotalAmount, VoucherType, VoucherDate 
                             ORDER BY Id ASC
                         ) AS RowNum
                         FROM ARC_JournalVouchers
@@ -368,7 +368,7 @@ namespace Rooms.Data
                 db.Users.Add(new User
                 {
                     Username = "developer",
-                    PasswordHash = "DevPass@123",
+                    PasswordHash = BCrypt.Net.BCrypt.HashPassword("DevPass@123"),
                     FullName = "System Developer",
                     Role = "Developer",
                     IsActive = true
@@ -515,24 +515,13 @@ namespace Rooms.Data
 
             db.SaveChanges();
 
-            // Reset BCrypt-hashed passwords to the default passwords
+            // Hash passwords that are still stored as plain text
             var allUsers = db.Users.ToList();
             foreach (var user in allUsers)
             {
-                if (user.PasswordHash.StartsWith("$2a$"))
+                if (!user.PasswordHash.StartsWith("$2a$"))
                 {
-                    if (user.Username.ToLower() == "admin")
-                    {
-                        user.PasswordHash = "Admin@123";
-                    }
-                    else if (user.Username.ToLower() == "developer")
-                    {
-                        user.PasswordHash = "DevPass@123";
-                    }
-                    else
-                    {
-                        user.PasswordHash = "123456";
-                    }
+                    user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(user.PasswordHash);
                 }
             }
             db.SaveChanges();
@@ -553,7 +542,7 @@ namespace Rooms.Data
             db.Users.Add(new User
             {
                 Username = "admin",
-                PasswordHash = "Admin@123",
+                PasswordHash = BCrypt.Net.BCrypt.HashPassword("Admin@123"),
                 FullName = "Administrator",
                 Role = "Admin",
                 IsActive = true
@@ -561,7 +550,7 @@ namespace Rooms.Data
             db.Users.Add(new User
             {
                 Username = "developer",
-                PasswordHash = "DevPass@123",
+                PasswordHash = BCrypt.Net.BCrypt.HashPassword("DevPass@123"),
                 FullName = "System Developer",
                 Role = "Developer",
                 IsActive = true

@@ -630,7 +630,8 @@ namespace Rooms.Helpers
         /// <summary>
         /// Reattaches existing files from the app data folder first, then from the user profile.
         /// Only if neither has an .mdf is a new database created in the app data folder. A missing
-        /// .ldf is rebuilt with ATTACH_REBUILD_LOG.
+        /// .ldf is rebuilt with ATTACH_REBUILD_LOG. A failed attach is thrown, never replaced by a new
+        /// database.
         /// </summary>
         private static void CreateOrAttachLocalDbDatabase(SqlConnection masterConn, string dbName, string safeDbIdentifier)
         {
@@ -687,7 +688,8 @@ namespace Rooms.Helpers
                     }
                 }
             }
-            catch
+            catch when (!File.Exists(Path.Combine(LocalDbDataFolder, dbName + ".mdf")) &&
+                        !File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), dbName + ".mdf")))
             {
                 using var fallbackCmd = masterConn.CreateCommand();
                 fallbackCmd.CommandTimeout = 30;

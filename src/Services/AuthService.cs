@@ -5,8 +5,8 @@ using Rooms.Models;
 namespace Rooms.Services;
 
 /// <summary>
-/// Passwords are stored as entered in User.PasswordHash, the form the initializer seeds and resets
-/// them to.
+/// Passwords are stored in User.PasswordHash as BCrypt hashes, the form the initializer seeds and
+/// converts them to.
 /// </summary>
 public class AuthService
 {
@@ -14,7 +14,7 @@ public class AuthService
     {
         using var db = new AppDbContext();
         var user = db.Users.FirstOrDefault(u => u.Username == (username ?? string.Empty).Trim());
-        if (user == null || user.PasswordHash != password)
+        if (user == null || !BCrypt.Net.BCrypt.Verify(password, user.PasswordHash))
             return (false, "Invalid username or password.", null);
         if (!user.IsActive)
             return (false, "This user account is inactive. Please contact the administrator.", null);
@@ -43,14 +43,14 @@ public class AuthService
         using var db = new AppDbContext();
         var user = db.Users.Find(userId);
         if (user == null) return;
-        user.PasswordHash = newPassword;
+        user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
         db.SaveChanges();
     }
 
     public void CreateUser(string username, string password, string fullName, string role)
     {
         using var db = new AppDbContext();
-        db.Users.Add(new User { Username = username, PasswordHash = password, FullName = fullName, Role = role, IsActive = true });
+        db.Users.Add(new User { Username = username, PasswordHash = BCrypt.Net.BCrypt.HashPassword(password), FullName = fullName, Role = role, IsActive = true });
         db.SaveChanges();
     }
 }

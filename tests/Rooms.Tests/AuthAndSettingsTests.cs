@@ -17,6 +17,7 @@ public class AuthAndSettingsTests : TestDb
         Assert.True(success);
         Assert.Equal("Admin", user!.Role);
         Assert.Same(user, SessionManager.CurrentUser);
+        Assert.DoesNotContain(_auth.GetAllUsers(), u => u.PasswordHash.Contains("@123"));
         SessionManager.Logout();
 
         _auth.CreateUser("desk", "secret1", "Front Desk", "Receptionist");
@@ -28,6 +29,7 @@ public class AuthAndSettingsTests : TestDb
         _auth.ToggleUserStatus(desk.Id);
         _auth.ResetPassword(desk.Id, "Admin@123");
         Assert.True(_auth.Login("desk", "Admin@123").Success);
+        Assert.StartsWith("$2a$", _auth.GetAllUsers().Single(u => u.Username == "desk").PasswordHash);
     }
 
     [Fact]

@@ -71,11 +71,12 @@ namespace Rooms.Views.Accounts
         {
             if (sender is Button btn && btn.Tag is int id)
             {
-                if (MessageBox.Show("Reset password to 'Admin@123'?", "Reset Password",
+                if (MessageBox.Show("Reset password to a new random password?", "Reset Password",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    _authService.ResetPassword(id, "Admin@123");
-                    MessageBox.Show("Password reset to Admin@123.", "Done",
+                    string newPassword = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(6));
+                    _authService.ResetPassword(id, newPassword);
+                    MessageBox.Show($"Password reset to {newPassword}", "Done",
                         MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }

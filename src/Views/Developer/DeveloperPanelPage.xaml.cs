@@ -321,7 +321,8 @@ namespace Rooms.Views.Developer
             {
                 using (var db = new AppDbContext())
                 {
-                    // Delete rows in specific order to respect foreign key constraints
+                    // Delete rows in specific order to respect foreign key constraints, all or none
+                    using var tx = db.Database.BeginTransaction();
                     db.Database.ExecuteSqlRaw("DELETE FROM ARC_Payments;");
                     db.Database.ExecuteSqlRaw("DELETE FROM ARC_InvoiceItems;");
                     db.Database.ExecuteSqlRaw("DELETE FROM ARC_Invoices;");
@@ -331,6 +332,7 @@ namespace Rooms.Views.Developer
                     db.Database.ExecuteSqlRaw("DELETE FROM ARC_Bookings;");
                     db.Database.ExecuteSqlRaw("DELETE FROM ARC_GuestProofs;");
                     db.Database.ExecuteSqlRaw("DELETE FROM ARC_Guests;");
+                    tx.Commit();
 
                     // Reseed SQL ID counters back to starting values
                     var tableNames = new[] { "ARC_Payments", "ARC_InvoiceItems", "ARC_Invoices", "ARC_JournalEntries", "ARC_JournalVouchers", "ARC_PartyHallBookings", "ARC_Bookings", "ARC_GuestProofs", "ARC_Guests" };
@@ -593,8 +595,8 @@ namespace Rooms.Views.Developer
         {
             try
             {
-                var printServer = new LocalPrintServer();
-                var printQueues = printServer.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+                using var printServer = new LocalPrintServer();
+                using var printQueues = printServer.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
 
                 CmbPosPrinter.Items.Clear();
                 CmbPosPrinter.Items.Add("Default Printer");
@@ -882,13 +884,13 @@ namespace Rooms.Views.Developer
             }
         }
 
-        private void RunCommandSilent(string command, string args)
+        private bool RunCommandSilent(string command, string args)
         {
             try
             {
                 // UseShellExecute with the "runas" verb asks for elevation, and declining the
                 // prompt throws and reaches the catch. The call waits for the process to exit, so
-                // consecutive commands run in order.
+                // consecutive commands run in order. Only a zero exit code counts as success.
                 using var p = Process.Start(new ProcessStartInfo
                 {
                     FileName = command,
@@ -899,30 +901,33 @@ namespace Rooms.Views.Developer
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
                 p?.WaitForExit();
+                if (p?.ExitCode == 0) return true;
+                MessageBox.Show($"Notice: {command} exited with code {p?.ExitCode}.", "System Command", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"Notice: {ex.Message}", "System Command", MessageBoxButton.OK, MessageBoxImage.Information);
             }
+            return false;
         }
 
         private void BtnFixFirewall_Click(object sender, RoutedEventArgs e)
         {
-            RunCommandSilent("netsh", "advfirewall firewall add rule name=\"SQL Server Port 1433\" dir=in action=allow protocol=TCP localport=1433");
-            MessageBox.Show("✅ Windows Firewall Inbound Rule for SQL Server Port 1433 configured successfully!", "Firewall Configured", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (RunCommandSilent("netsh", "advfirewall firewall add rule name=\"SQL Server Port 1433\" dir=in action=allow protocol=TCP localport=1433"))
+                MessageBox.Show("✅ Windows Firewall Inbound Rule for SQL Server Port 1433 configured successfully!", "Firewall Configured", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void BtnStartSqlBrowser_Click(object sender, RoutedEventArgs e)
         {
-            RunCommandSilent("sc", "config SQLBrowser start= auto");
+            bool configured = RunCommandSilent("sc", "config SQLBrowser start= auto");
             // The service is set to auto start first, and then started for this session.
-            RunCommandSilent("net", "start SQLBrowser");
-            MessageBox.Show("✅ SQL Server Browser service enabled and started successfully!", "SQL Browser Running", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (RunCommandSilent("net", "start SQLBrowser") && configured)
+                MessageBox.Show("✅ SQL Server Browser service enabled and started successfully!", "SQL Browser Running", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void BtnEnableSaAccount_Click(object sender, RoutedEventArgs e)
         {
-            string pass = Microsoft.VisualBasic.Interaction.InputBox("Enter the password for SQL Server 'sa' account:", "Set 'sa' Password", "SqlPass@123");
+            string pass = Microsoft.VisualBasic.Interaction.InputBox("Enter the password for SQL Server 'sa' account:", "Set 'sa' Password", "");
             // An empty or cancelled input aborts without running anything.
             if (string.IsNullOrWhiteSpace(pass)) return;
 
@@ -935,8 +940,8 @@ namespace Rooms.Views.Developer
             // above because they would end the quoted -Q argument.
             string sqlPass = pass.Replace("'", "''");
 
-            RunCommandSilent("sqlcmd", $"-S .\\SQLEXPRESS -E -Q \"ALTER LOGIN sa WITH PASSWORD = '{sqlPass}'; ALTER LOGIN sa ENABLE;\"");
-            MessageBox.Show("✅ SQL Server 'sa' user account enabled with password successfully!", "Account Enabled", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (RunCommandSilent("sqlcmd", $"-S .\\SQLEXPRESS -E -Q \"ALTER LOGIN sa WITH PASSWORD = '{sqlPass}'; ALTER LOGIN sa ENABLE;\""))
+                MessageBox.Show("✅ SQL Server 'sa' user account enabled with password successfully!", "Account Enabled", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void BtnRestartSqlServer_Click(object sender, RoutedEventArgs e)
@@ -944,8 +949,8 @@ namespace Rooms.Views.Developer
             // The stop runs to completion before the start, because RunCommandSilent waits for
             // each process to exit.
             RunCommandSilent("net", "stop MSSQL$SQLEXPRESS");
-            RunCommandSilent("net", "start MSSQL$SQLEXPRESS");
-            MessageBox.Show("✅ SQL Server service restarted successfully!", "Service Restarted", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (RunCommandSilent("net", "start MSSQL$SQLEXPRESS"))
+                MessageBox.Show("✅ SQL Server service restarted successfully!", "Service Restarted", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void CmbTaxSystemType_SelectionChanged(object sender, SelectionChangedEventArgs e)

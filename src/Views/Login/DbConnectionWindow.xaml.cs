@@ -483,6 +483,7 @@ namespace Rooms.Views.Login
             }
 
             SetFormEnabled(false);
+            BtnClose.IsEnabled = false; // The window stays open until the save has an outcome
             ShowStatus("Connecting, creating database tables (if needed), and saving configuration...", isError: false, isInfo: true);
 
             string connStr;
@@ -493,6 +494,7 @@ namespace Rooms.Views.Login
             catch (Exception ex)
             {
                 SetFormEnabled(true);
+                BtnClose.IsEnabled = true;
                 ShowStatus("Invalid connection parameters: " + ex.Message, isError: true);
                 return;
             }
@@ -545,6 +547,7 @@ namespace Rooms.Views.Login
 
             // Re-enabled on both paths. On success the window closes right after.
             SetFormEnabled(true);
+            BtnClose.IsEnabled = true;
 
             if (success)
             {

@@ -498,6 +498,7 @@ namespace Rooms.Services
             catch (Exception ex)
             {
                 Log("Tunnel launch failed: " + ex.Message);
+                _cloudflareProcess = null;
                 OnTunnelStatusChanged?.Invoke(false, ex.Message);
             }
         }
@@ -514,6 +515,7 @@ namespace Rooms.Services
             catch { }
             finally
             {
+                _cloudflareProcess?.Dispose();
                 _cloudflareProcess = null;
                 PublicTunnelUrl = string.Empty;
                 OnTunnelStatusChanged?.Invoke(false, "Tunnel Stopped");
@@ -598,7 +600,12 @@ namespace Rooms.Services
                         return JsonSerializer.Deserialize<List<WhatsappChatMessage>>(json) ?? new List<WhatsappChatMessage>();
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // Thrown, so no caller saves over a history file it could not read
+                    Log("Chat history read failed: " + ex.Message);
+                    throw;
+                }
                 return new List<WhatsappChatMessage>();
             }
         }
@@ -613,7 +620,11 @@ namespace Rooms.Services
                     string json = JsonSerializer.Serialize(history, new JsonSerializerOptions { WriteIndented = true });
                     File.WriteAllText(ChatHistoryFile, json);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Log("Chat history save failed: " + ex.Message);
+                    throw;
+                }
             }
         }
 

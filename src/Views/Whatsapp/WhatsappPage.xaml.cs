@@ -43,6 +43,7 @@ namespace Rooms.Views.Whatsapp
         private readonly ObservableCollection<WhatsappLogItem> _dispatchLogs = new ObservableCollection<WhatsappLogItem>();
 
         // Local Chat History File
+        private static bool _chatHistoryFileUnreadable;
         private static readonly string ChatHistoryFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RoomsBookingManager", "whatsapp_chats.json");
         /// <summary>
         /// Static, so every instance of this page shares one in-memory chat history.
@@ -96,10 +97,12 @@ namespace Rooms.Views.Whatsapp
             // no longer shown.
             Unloaded += (s, e) =>
             {
+                _autoSyncTimer?.Stop();
                 WhatsappWebhookService.Instance.OnMessageReceived -= HandleServiceMessageReceived;
                 WhatsappWebhookService.Instance.OnBotReplied -= HandleServiceBotReplied;
                 WhatsappWebhookService.Instance.OnTunnelStatusChanged -= HandleServiceTunnelStatusChanged;
             };
+            Loaded += (s, e) => _autoSyncTimer?.Start();
         }
 
         /// <summary>
@@ -935,7 +938,7 @@ namespace Rooms.Views.Whatsapp
                     {
                         var pendingInvoices = db.Invoices
                             .Include(i => i.Booking).ThenInclude(b => b.Guest)
-                            .Where(i => i.IsCafe)
+                            .Where(i => i.IsCafe && i.BalanceDue > 0)
                             .ToList();
 
                         // Deduplicates on the raw mobile string, so the first invoice seen for
@@ -1485,7 +1488,8 @@ namespace Rooms.Views.Whatsapp
                 return;
             }
 
-            string testMsg = TxtLivePreview?.Text?.Trim() ?? "Test message from Jalsazo WhatsApp system.";
+            string testMsg = TxtLivePreview?.Text?.Trim() ?? "";
+            if (testMsg is "" or "Message preview will appear here...") testMsg = "Test message from Jalsazo WhatsApp system.";
             string imageAttachment = TxtImagePath?.Text?.Trim() ?? "";
             bool isDirectWeb = CmbSendMode.SelectedIndex == 0;
 
@@ -1886,7 +1890,7 @@ namespace Rooms.Views.Whatsapp
                         {
                             return (false, "Meta Sandbox Mode (Recipient phone number not in verified test list)");
                         }
-                        if (resBody.Contains("190") || resBody.Contains("Session has expired"))
+                        if (resBody.Contains("\"code\":190") || resBody.Contains("Session has expired"))
                         {
                             return (false, "Meta Access Token Expired (Please refresh token in Gateway settings)");
                         }
@@ -1930,19 +1934,20 @@ namespace Rooms.Views.Whatsapp
                 {
                     string json = File.ReadAllText(ChatHistoryFile);
                     // Replaces the shared in-memory history with the file contents. A missing or
-                    // unreadable file keeps whatever was already in memory.
+                    // unreadable file keeps whatever was already in memory, and an unreadable one
+                    // is not saved over.
                     _chatHistory = JsonSerializer.Deserialize<List<WhatsappChatMessage>>(json) ?? new List<WhatsappChatMessage>();
+                    _chatHistoryFileUnreadable = false;
                 }
             }
-            catch { }
+            catch { _chatHistoryFileUnreadable = true; }
 
             // Auto-cleanup: Remove any fake or dummy conversations from the initial seeding version
             int removed = _chatHistory.RemoveAll(m =>
-                m.CustomerPhone == "919876543210" ||
-                m.CustomerPhone == "+919876543210" ||
-                m.CustomerName == "John Doe" ||
+                (m.CustomerPhone == "919876543210" || m.CustomerPhone == "+919876543210") &&
+                (m.CustomerName == "John Doe" ||
                 m.CustomerName == "Sara Ahmed" ||
-                (m.CustomerName == "Rahul Sharma" && m.MessageText.Contains("party hall availability")));
+                (m.CustomerName == "Rahul Sharma" && m.MessageText.Contains("party hall availability"))));
 
             // The file is rewritten only when entries were actually removed, so ordinary loads
             // never write.
@@ -1954,10 +1959,11 @@ namespace Rooms.Views.Whatsapp
 
         /// <summary>
         /// Creates the folder on first save. Write failures are ignored, so the in-memory history
-        /// can run ahead of the file.
+        /// can run ahead of the file. A file that could not be read is left as it is.
         /// </summary>
         private void SaveChatHistoryToFile()
         {
+            if (_chatHistoryFileUnreadable) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(ChatHistoryFile)!);
@@ -2480,8 +2486,8 @@ namespace Rooms.Views.Whatsapp
                         string last10 = digits.Length >= 10 ? digits.Substring(digits.Length - 10) : digits;
 
                         // Duplicates are matched on the last 10 digits. An existing guest is left
-                        // untouched, and database errors are ignored so the recipient is still
-                        // added to the list.
+                        // untouched. A database error is shown, and the recipient is still added
+                        // to the list.
                         var exist = db.Guests.AsEnumerable().FirstOrDefault(g =>
                             !string.IsNullOrEmpty(g.Mobile) &&
                             new string(g.Mobile.Where(char.IsDigit).ToArray()).EndsWith(last10));
@@ -2499,7 +2505,10 @@ namespace Rooms.Views.Whatsapp
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"The contact was not saved to the database: {ex.Message}", "Save Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             }
 
             CloseModals();

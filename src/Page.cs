@@ -17,7 +17,7 @@ namespace Rooms
 	/// Base for the tab fragments; Activate is called when a tab becomes current so a page can
 	/// refresh its view, and does nothing by default.
 	/// </summary>
-	public class Page : Fragment {	
+	public class Page : Android.Support.V4.App.Fragment {	
 		public virtual void Activate() {
 		}
 	}

@@ -104,7 +104,8 @@ namespace Rooms
 						{							
 							LocalBarcode barcode = new LocalBarcode() { Code = room, Date = DateTime.Now, Operatore = Main.Operatore, Sync = false };
 						
-							AddToDB(barcode);
+							if(!AddToDB(barcode))
+								return;
 						}
 					}
 					
@@ -127,9 +128,8 @@ namespace Rooms
 				                        "Add a sync for operator " + Main.Operatore + " ?\nTap to confirm back to cancel", MaskType.Black, TimeSpan.FromSeconds(5),
 				    ()=> 
 				    {
-					    AddToDB(barcode);
-					
-					    Toast.MakeText(this.Activity, "Sync for operator " + Main.Operatore, ToastLength.Short).Show();
+					    if(AddToDB(barcode))
+					    	Toast.MakeText(this.Activity, "Sync for operator " + Main.Operatore, ToastLength.Short).Show();
 					    
 					    AndHUD.Shared.Dismiss();
 				    },
@@ -144,8 +144,8 @@ namespace Rooms
 		}
 		
 		/// <summary>
-		/// The entry goes into memory only after the SQLite insert succeeds; on failure false is
-		/// returned and the list is untouched.
+		/// The entry goes into memory only after the SQLite insert succeeds; on failure the error is
+		/// shown, false is returned and the list is untouched.
 		/// </summary>
 		private bool AddToDB(LocalBarcode barcode)
 		{					
@@ -160,7 +160,10 @@ namespace Rooms
 				
 				return true;
 			}
-			catch {}
+			catch(Exception exc)
+			{
+				Toast.MakeText(this.Activity, exc.Message, ToastLength.Long).Show();
+			}
 			
 			return false;
 		}

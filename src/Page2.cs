@@ -116,6 +116,9 @@ namespace Rooms
 				{
 					upload = true;
 					
+					// The list view shows a copy while the upload thread changes the list.
+					Activity.FindViewById<ListView>(Resource.Id.listView).Adapter = new CustomListAdapter(Activity, new List<LocalBarcode>(Main.Items));
+					
 					uploader = new Thread(()=>
 	 				{						    
 						List<LocalBarcode> unlinkedBarcodes = new List<LocalBarcode>();
@@ -136,17 +139,19 @@ namespace Rooms
 								upload = false;
 							});
 						
-						while(index < Main.Items.Count && upload)
+						while(upload)
 						{
 							try
 							{
 								// Linking always starts from a sync entry; room codes before the
 								// first sync are skipped here and only sent in the unlinked pass.
+								// With no sync left, the linking ends and the remaining entries are
+								// finished below.
 								while(index < Main.Items.Count && !Main.Items[index].Sync)
 									index++;
 												
 								if(index >= Main.Items.Count)
-									break;
+									goto Finish;
 								
 								LocalBarcode barcode = Main.Items[index];
 								
@@ -243,7 +248,7 @@ namespace Rooms
 											// recomputes the offset from it.
 											if(Main.Items[index].Sync)
 												break;
-											else if(fotoIndex < fotosToUpload.Count && fotosToUpload[fotoIndex].DATA < Main.Items[index].Date + timeOffset)
+											else
 											{
 												startOffsetIndex = fotoIndex;
 											}
@@ -260,6 +265,11 @@ namespace Rooms
 									index++;
 								}
 								
+								// The next sync starts another group in the next pass.
+								if(index < Main.Items.Count)
+									continue;
+								
+								Finish:
 								if(upload)
 								{
 									string doneMessage;
@@ -316,8 +326,8 @@ namespace Rooms
 										AndHUD.Shared.ShowSuccessWithStatus(Activity, doneMessage, MaskType.Clear, TimeSpan.FromSeconds(5), ()=> {AndHUD.Shared.Dismiss();});
 								}
 								
-								// A single pass of the outer loop finishes the whole upload; it
-								// repeats only after an exception, retrying after a 2 s pause.
+								// The finishing pass ends the whole upload; a pass repeats after an
+								// exception, retrying after a 2 s pause.
 								upload = false;
 							}
 							catch(Exception exc)
@@ -344,7 +354,7 @@ namespace Rooms
 		{
 			ListView listView = Activity.FindViewById<ListView>(Resource.Id.listView);	
 				
-			listView.Adapter = new CustomListAdapter(Activity, Main.Items);
+			listView.Adapter = new CustomListAdapter(Activity, upload ? new List<LocalBarcode>(Main.Items) : Main.Items);
 		}
 	}
 	

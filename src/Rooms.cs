@@ -87,6 +87,7 @@ namespace Rooms
             helper = new BarcodeDatabaseHelper(this);
 
             mainPtr = this;
+            currentActivity = this;
 
             UpdateList();
         }
@@ -814,16 +815,16 @@ namespace Rooms
 
                 string sqlIdentity;
                 if (iD >= 0)
-                   sqlIdentity = sql += ") RETURNING \"" + prop[iD].Name + "\";";
+                   sqlIdentity = sql + ") RETURNING \"" + prop[iD].Name + "\";";
                 else
-                    sqlIdentity = sql += ");";
+                    sqlIdentity = sql + ");";
                 NpgsqlCommand command = new NpgsqlCommand(sqlIdentity, Conn);
                 for (int j = 0; j < values.Count; j++)
                     command.Parameters.AddWithValue(":p" + j, values[j]);
-                Int32 newID = (Int32)command.ExecuteScalar();
+                object newID = command.ExecuteScalar();
 
                 if (iD >= 0)
-                    prop[iD].SetValue(objGen, newID);
+                    prop[iD].SetValue(objGen, Convert.ChangeType(newID, prop[iD].PropertyType));
 
                 retVal = true;
             }
@@ -836,7 +837,7 @@ namespace Rooms
                         NpgsqlCommand command = new NpgsqlCommand(sql + ");", Conn);
                         for (int j = 0; j < values.Count; j++)
                             command.Parameters.AddWithValue(":p" + j, values[j]);
-                        Int32 retryID = (Int32)command.ExecuteScalar();
+                        command.ExecuteNonQuery();
 
                         retVal = true;
                     }

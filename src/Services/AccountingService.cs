@@ -682,7 +682,7 @@ namespace Rooms.Services
             {
                 using var db = new AppDbContext();
                 // Check if already posted to avoid duplicates
-                bool exists = db.JournalVouchers.Any(v => v.Narration != null && v.Narration.Contains($"Booking #{bookingNo}") && v.TotalAmount == amount);
+                bool exists = db.JournalVouchers.Any(v => v.Narration != null && v.Narration.Contains($"Booking #{bookingNo} — ") && v.TotalAmount == amount);
                 if (exists) return;
 
                 Account? cashBankAcc = null;
@@ -801,9 +801,9 @@ namespace Rooms.Services
             try
             {
                 using var db = new AppDbContext();
-                // Matched by invoice number anywhere in a Sale narration, so each invoice is
+                // Matched by the whole invoice number in a Sale narration, so each invoice is
                 // posted as a sale at most once, whatever the amount.
-                bool exists = db.JournalVouchers.Any(v => v.VoucherType == "Sale" && v.Narration != null && v.Narration.Contains(invoiceNo));
+                bool exists = db.JournalVouchers.Any(v => v.VoucherType == "Sale" && v.Narration != null && v.Narration.Contains($"Invoice #{invoiceNo} — "));
                 if (exists) return;
 
                 var receivableAcc = db.Accounts.FirstOrDefault(a => a.AccountName == "Accounts Receivable");
@@ -892,8 +892,10 @@ namespace Rooms.Services
             {
                 using var db = new AppDbContext();
                 // Duplicates are matched by invoice number in a Receipt narration together with
-                // the same amount, so part payments of different amounts are each posted.
-                bool exists = db.JournalVouchers.Any(v => v.VoucherType == "Receipt" && v.Narration != null && v.Narration.Contains(invoiceNo) && v.TotalAmount == amount);
+                // the same amount: a payment is posted while its receipts number fewer than the
+                // stored payments of that amount, so equal instalments are each posted.
+                bool exists = db.JournalVouchers.Count(v => v.VoucherType == "Receipt" && v.Narration != null && v.Narration.Contains($"Invoice #{invoiceNo} — ") && v.TotalAmount == amount)
+                    >= db.Payments.Count(p => p.Invoice != null && p.Invoice.InvoiceNo == invoiceNo && p.Amount == amount);
                 if (exists) return;
 
                 Account? cashBankAcc = null;
@@ -975,9 +977,8 @@ namespace Rooms.Services
                 var cashBankAcc = db.Accounts.FirstOrDefault(a => a.AccountName == cashBankAccName);
                 if (cashBankAcc == null) return;
 
-                string incomeAccName = isRoomBooking ? "Room Booking Income" : "Party Hall Income";
-                var incomeAcc = db.Accounts.FirstOrDefault(a => a.AccountName == incomeAccName);
-                if (incomeAcc == null) return;
+                var advanceAcc = db.Accounts.FirstOrDefault(a => a.AccountName == "Advance From Customers");
+                if (advanceAcc == null) return;
 
                 var accService = new AccountingService();
                 var voucher = new JournalVoucher
@@ -992,11 +993,10 @@ namespace Rooms.Services
                     CreatedAt = DateTime.Now
                 };
 
-                // The refund is debited to the income account rather than to Advance From
-                // Customers.
+                // The refund is debited to Advance From Customers, where the advance was credited.
                 voucher.Entries.Add(new JournalEntry
                 {
-                    AccountId = incomeAcc.Id,
+                    AccountId = advanceAcc.Id,
                     DrAmount = amount,
                     CrAmount = 0,
                     Narration = "Advance Refunded / Booking Cancelled"

@@ -139,4 +139,16 @@ public class AccountingTests : TestDb
         Assert.Equal(3, summary.TotalTransactionsCount);
         Assert.Contains(summary.Items, i => i.VoucherNo == journal.VoucherNo);
     }
+
+    [Fact]
+    public void AutomaticPostingsTellANumberFromALongerOneThatStartsWithIt()
+    {
+        AccountingService.AutoPostInvoiceSale("INV-10", "Irfan Ali", 500, 0, 0, true);
+        AccountingService.AutoPostInvoiceSale("INV-1", "Irfan Ali", 500, 0, 0, true);
+        AccountingService.AutoPostAdvancePayment("B12", "Irfan Ali", 300, "Cash", true);
+        AccountingService.AutoPostAdvancePayment("B1", "Irfan Ali", 300, "Cash", true);
+
+        Assert.Equal(1000, _accounts.GetAccountBalance(AccountId("Accounts Receivable")));
+        Assert.Equal(600, _accounts.GetAccountBalance(AccountId("Cash")));
+    }
 }

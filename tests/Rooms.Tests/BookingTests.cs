@@ -60,6 +60,8 @@ public class BookingTests : TestDb
         Assert.Equal(1000, result.RefundAmount);
         Assert.Equal("Cancelled", _bookings.GetBookingById(booking.Id)!.Status);
         Assert.Equal(0, _accounts.GetAccountBalance(cash));
+        Assert.Equal(0, _accounts.GetAccountBalance(AccountId("Advance From Customers")));
+        Assert.Equal(0, _accounts.GetAccountBalance(AccountId("Room Booking Income")));
         Assert.Contains(_accounts.GetAllVouchers(), v => v.VoucherType == "Payment" && v.TotalAmount == 1000);
     }
 

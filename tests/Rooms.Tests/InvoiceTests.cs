@@ -41,12 +41,13 @@ public class InvoiceTests : TestDb
         Assert.Equal(2860m, invoice.BalanceDue);
         Assert.Equal("PartialPaid", invoice.Status);
 
-        _invoices.AddPayment(invoice.Id, 2860m, "UPI", "TXN1", "", null);
+        _invoices.AddPayment(invoice.Id, 1430m, "UPI", "TXN1", "", null);
+        _invoices.AddPayment(invoice.Id, 1430m, "UPI", "TXN2", "", null);
 
         var paid = _invoices.GetInvoiceById(invoice.Id);
         Assert.Equal("Paid", paid.Status);
         Assert.Equal(0m, paid.BalanceDue);
-        Assert.Single(paid.Payments);
+        Assert.Equal(2, paid.Payments.Count);
         Assert.Equal(0m, _accounts.GetAccountBalance(AccountId("Accounts Receivable")));
         Assert.Equal(2860m, _accounts.GetAccountBalance(AccountId("Bank Account")));
         Assert.Equal(-360m, _accounts.GetAccountBalance(AccountId("GST / VAT Output Tax Payable")));

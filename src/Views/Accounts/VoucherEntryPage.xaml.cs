@@ -56,8 +56,8 @@ public class VoucherEntryRow : System.ComponentModel.INotifyPropertyChanged
 
             // Keep group aligned when account picked directly.
             if (_selectedAccount != null
-                && _selectedGroup == null
-                && _selectedAccount.Group != null)
+                && _selectedAccount.Group != null
+                && _selectedGroup?.Id != _selectedAccount.Group.Id)
             {
                 // Set through the field so the account list is not refiltered; the chosen account
                 // always stays in the list.

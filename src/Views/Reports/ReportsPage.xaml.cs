@@ -200,8 +200,9 @@ namespace Rooms.Views.Reports
                     TxtDailyNet.Foreground = new SolidColorBrush(Color.FromRgb(231, 76, 60));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show($"Reports could not be loaded: {ex.Message}", "Reports", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 

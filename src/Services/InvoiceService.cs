@@ -25,10 +25,10 @@ namespace Rooms.Services
             var booking = db.Bookings.Include(b => b.Guest).Include(b => b.Room)
                 .FirstOrDefault(b => b.Id == bookingId) ?? throw new Exception("Booking not found.");
 
-            // Check if invoice already exists
-            var existing = db.Invoices.FirstOrDefault(i => i.BookingId == bookingId && !i.IsCafe);
-            // At most one non-cafe invoice exists per booking; when one is found it is returned as
-            // it is, without re-pricing or adding new cafe bills.
+            // Check if invoice already exists for any room of this booking number
+            var existing = db.Invoices.FirstOrDefault(i => i.Booking != null && i.Booking.BookingNo == booking.BookingNo && !i.IsCafe);
+            // At most one non-cafe invoice exists per booking number; when one is found it is
+            // returned as it is, without re-pricing or adding new cafe bills.
             if (existing != null) return existing;
 
             // Gather all bookings sharing the same booking number

@@ -235,16 +235,20 @@ namespace Rooms.Services
 
                 var printDialog = new PrintDialog();
                 
-                // With no printer name, or a name that returns no queue, the dialog keeps its
-                // default queue and the receipt goes to the system default printer.
+                // With no printer name, or a name that returns no queue or no longer exists, the
+                // dialog keeps its default queue and the receipt goes to the system default printer.
                 if (!string.IsNullOrEmpty(settings.PosPrinterName))
                 {
                     var server = new LocalPrintServer();
-                    var printQueue = server.GetPrintQueue(settings.PosPrinterName);
-                    if (printQueue != null)
+                    try
                     {
-                        printDialog.PrintQueue = printQueue;
+                        var printQueue = server.GetPrintQueue(settings.PosPrinterName);
+                        if (printQueue != null)
+                        {
+                            printDialog.PrintQueue = printQueue;
+                        }
                     }
+                    catch (PrintQueueException) { } // A printer that no longer exists
                 }
 
                 // Print directly without showing the print dialog

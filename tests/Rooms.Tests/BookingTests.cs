@@ -36,7 +36,7 @@ public class BookingTests : TestDb
     {
         var rooms = _bookings.GetAllRooms().Take(2).ToList();
         var first = Book(rooms[0].Id, DateTime.Today, 1);
-        Book(rooms[1].Id, DateTime.Today, 1, first.BookingNo);
+        var second = Book(rooms[1].Id, DateTime.Today, 1, first.BookingNo);
 
         _bookings.CheckIn(first.Id);
         Assert.All(_bookings.GetAllBookings(), b => Assert.Equal("CheckedIn", b.Status));
@@ -45,6 +45,9 @@ public class BookingTests : TestDb
         _bookings.CheckOut(first.Id);
         Assert.All(_bookings.GetAllBookings(), b => Assert.Equal("CheckedOut", b.Status));
         Assert.Equal(0, _bookings.GetRoomStats().occupied);
+
+        var invoices = new InvoiceService();
+        Assert.Equal(invoices.GenerateInvoiceFromBooking(first.Id).Id, invoices.GenerateInvoiceFromBooking(second.Id).Id);
     }
 
     [Fact]

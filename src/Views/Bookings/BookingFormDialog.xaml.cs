@@ -68,23 +68,30 @@ namespace Rooms.Views.Bookings
 
             var rooms = _service.GetAvailableRooms(ci, co);
 
-            // The rooms of the booking being edited are already taken by that booking, so the
-            // availability query leaves them out. The main room is fetched on its own and put
-            // first so it can still be ticked.
-            if (_booking != null && _booking.RoomId > 0 && !rooms.Any(r => r.Id == _booking.RoomId))
+            // The rooms of the booking number being edited are already taken by its own rows, so
+            // the availability query leaves them out. Each one that no other booking holds for
+            // these dates is fetched on its own and put first, the main room at the top, so it
+            // can still be ticked.
+            var bookingRoomIds = new List<int>();
+            if (_booking != null && _booking.RoomId > 0)
             {
                 using var ctx = new global::Rooms.Data.AppDbContext();
-                var r = ctx.Rooms.Find(_booking.RoomId);
-                if (r != null) rooms.Insert(0, r);
+                foreach (var row in ctx.Bookings.Where(x => x.BookingNo == _booking.BookingNo).ToList().OrderBy(x => x.Id == _booking.Id))
+                {
+                    if (!_service.IsRoomAvailable(row.RoomId, ci, co, row.Id)) continue;
+                    bookingRoomIds.Add(row.RoomId);
+                    var r = ctx.Rooms.Find(row.RoomId);
+                    if (r != null && !rooms.Any(x => x.Id == r.Id)) rooms.Insert(0, r);
+                }
             }
 
             // This rebuilds the list from scratch on every date change. Ticks made by the user are
-            // lost, and only the edited booking's main room comes back ticked.
+            // lost, and the edited booking's rooms come back ticked.
             _roomItems = rooms.Select(r => new RoomSelectionItem
             {
                 Room = r,
                 RoomDisplay = $"Room {r.RoomNumber} - {r.RoomType} (₹{r.RatePerDay}/night)",
-                IsSelected = _booking != null && _booking.RoomId == r.Id
+                IsSelected = bookingRoomIds.Contains(r.Id)
             }).ToList();
             
             LstRooms.ItemsSource = _roomItems;
@@ -344,6 +351,7 @@ namespace Rooms.Views.Bookings
 
                     if (eb != null)
                     {
+                        eb.GuestId = guest.Id;
                         eb.CheckIn = DpCheckIn.SelectedDate.Value;
                         eb.CheckOut = DpCheckOut.SelectedDate.Value;
                         eb.Adults = int.TryParse(TxtAdults.Text, out int ba) ? ba : 1;

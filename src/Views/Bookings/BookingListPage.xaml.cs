@@ -25,7 +25,7 @@ public partial class BookingListPage : Page
     private void LoadBookings()
     {
         _allBookings = _service.GetAllBookings();
-        DgBookings.ItemsSource = _allBookings;
+        ApplyFilter();
     }
 
     private void BtnNew_Click(object sender, RoutedEventArgs e)

@@ -85,7 +85,11 @@ public partial class CheckInOutPage : Page
             {
                 // UseShellExecute opens the file in whatever program the system associates with
                 // its type.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = absolutePath, UseShellExecute = true });
+                try
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = absolutePath, UseShellExecute = true });
+                }
+                catch (Exception ex) { MessageBox.Show(ex.Message, "View Proof", MessageBoxButton.OK, MessageBoxImage.Warning); }
             }
             else
             {
@@ -107,9 +111,10 @@ public partial class CheckInOutPage : Page
         if (confirm == MessageBoxResult.Yes)
         {
             _service.CheckOut(_selectedCheckedIn.Id);
-            // Checking out does not create an invoice; staff must press the invoice button
-            // separately.
-            MessageBox.Show("Check-out completed. Please generate invoice.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+            // Checking out does not create an invoice by itself; staff are offered it here, while
+            // the booking is still selected, before the reload drops it from the grid.
+            if (MessageBox.Show("Check-out completed. Generate the invoice now?", "Success", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                BtnInvoice_Click(sender, e);
             LoadData();
         }
     }

@@ -60,9 +60,8 @@ public partial class GuestHistoryPage : Page
         TxtEmail.Text = "Email: " + (_selectedGuest.Email ?? "—");
         // Missing address parts become blanks and the result is trimmed before the fallback check.
         TxtAddress.Text = $"Address: {_selectedGuest.Address ?? ""} {_selectedGuest.City ?? ""} {_selectedGuest.State ?? ""}".Trim();
-        // After the "Address: " prefix the text is never empty, so this fallback does not apply;
-        // an address with no parts shows just the prefix.
-        if (string.IsNullOrEmpty(TxtAddress.Text)) TxtAddress.Text = "Address: —";
+        // An address with no parts leaves just the trimmed prefix, which gets the dash.
+        if (TxtAddress.Text == "Address:") TxtAddress.Text = "Address: —";
 
         TxtIdType.Text = "ID Type: " + (_selectedGuest.IdProofType ?? "—");
         TxtIdNo.Text = "ID Number: " + (_selectedGuest.IdProofNumber ?? "—");

@@ -166,9 +166,10 @@ namespace Rooms.Views.Dashboard
             // Update Period text label on dashboard dynamically
             if (fromDate.Date == toDate.Date)
             {
-                TxtPeriodLabel.Text = $"Revenue, Financials & Operational Stats for {fromDate:dd-MMM-yyyy} (Today)";
+                bool isToday = fromDate.Date == DateTime.Today;
+                TxtPeriodLabel.Text = $"Revenue, Financials & Operational Stats for {fromDate:dd-MMM-yyyy}" + (isToday ? " (Today)" : "");
                 if (TxtChartSubTitle != null)
-                    TxtChartSubTitle.Text = $"Today ({fromDate:dd-MMM})";
+                    TxtChartSubTitle.Text = isToday ? $"Today ({fromDate:dd-MMM})" : $"{fromDate:dd-MMM-yyyy}";
             }
             else
             {

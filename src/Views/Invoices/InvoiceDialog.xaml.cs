@@ -175,7 +175,15 @@ namespace Rooms.Views.Invoices
 
             // Reload happens before clearing inputs so the payments grid and balance show the new
             // payment.
-            _service.AddPayment(_invoiceId, amt, mode, TxtPayRef.Text.Trim(), null, accId);
+            try
+            {
+                _service.AddPayment(_invoiceId, amt, mode, TxtPayRef.Text.Trim(), null, accId);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error adding payment: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             
             LoadInvoice();
             TxtPayAmount.Clear();

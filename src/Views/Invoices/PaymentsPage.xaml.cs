@@ -71,11 +71,10 @@ namespace Rooms.Views.Invoices
             {
                 // Payments with an InvoiceId of zero or less are left out of cleanup.
                 var withInvoice = db.Payments.Where(p => p.InvoiceId > 0);
-                // Payments count as duplicates when invoice, amount and mode all match. The date
-                // is not part of the key, so two equal payments on different days still collapse
-                // into one.
+                // Payments count as duplicates when invoice, amount, mode and date and time all
+                // match, so equal instalments made at different times are each kept.
                 var duplicateGroups = withInvoice
-                    .GroupBy(p => new { p.InvoiceId, p.Amount, p.PaymentMode })
+                    .GroupBy(p => new { p.InvoiceId, p.Amount, p.PaymentMode, p.PaymentDate })
                     .Where(g => g.Count() > 1)
                     .ToList();
 

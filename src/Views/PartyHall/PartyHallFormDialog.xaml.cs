@@ -81,9 +81,10 @@ namespace Rooms.Views.PartyHall
                 {
                     using var db = new AppDbContext();
                     // The match ignores case and surrounding spaces and looks only at active
-                    // halls. An unknown or inactive name leaves the charges box as it was.
+                    // halls. An unknown or inactive name, or the edited booking's own hall, leaves
+                    // the charges box as it was.
                     var hallConfig = db.PartyHalls.FirstOrDefault(h => h.Name.ToLower() == hallName.Trim().ToLower() && h.IsActive);
-                    if (hallConfig != null)
+                    if (hallConfig != null && !string.Equals(hallName.Trim(), _existingBooking?.HallName?.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         TxtHallCharges.Text = hallConfig.BaseRate.ToString("F0");
                     }

@@ -19,6 +19,7 @@ namespace Rooms.Views.Rooms
 
         private List<Booking> _activeBookings = new();
         private List<Account> _cashBankAccounts = new();
+        private decimal _autoFilledPaid;
 
         public GridSalePage()
         {
@@ -300,9 +301,10 @@ namespace Rooms.Views.Rooms
             if (TxtAmountPaid != null)
                 decimal.TryParse(TxtAmountPaid.Text, out paidAmount);
 
-            // AUTO-FILL EXACT AMOUNT: If AmountPaid is 0 and we are not a room guest charge, auto-fill with Net Amount Due
-            if (paidAmount == 0 && RbWalkIn.IsChecked == true && grandTotal > 0 && TxtAmountPaid != null && !TxtAmountPaid.IsFocused)
+            // AUTO-FILL EXACT AMOUNT: If AmountPaid is 0, or still the amount filled in before, and we are not a room guest charge, auto-fill with Net Amount Due
+            if ((paidAmount == 0 || paidAmount == _autoFilledPaid) && RbWalkIn.IsChecked == true && grandTotal > 0 && TxtAmountPaid != null && !TxtAmountPaid.IsFocused)
             {
+                _autoFilledPaid = grandTotal;
                 paidAmount = grandTotal;
                 TxtAmountPaid.Text = paidAmount.ToString("N2");
             }
@@ -454,11 +456,12 @@ namespace Rooms.Views.Rooms
                     });
                 }
 
-                // This commits only the stock changes made through this context. The invoice
-                // itself is persisted separately by the service call that follows.
-                db.SaveChanges();
-
+                // The invoice is persisted first by the service, so a failed save leaves the
+                // stock untouched. This then commits only the stock changes made through this
+                // context.
                 _invoiceService.SavePOSInvoice(invoice);
+
+                db.SaveChanges();
 
                 if (shouldPrint)
                     ThermalPrintService.PrintInvoice(invoice);

@@ -38,7 +38,7 @@ namespace Rooms.Views.Rooms
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(TxtRoomNo.Text) || string.IsNullOrWhiteSpace(TxtRate.Text))
+            if (string.IsNullOrWhiteSpace(TxtRoomNo.Text) || !decimal.TryParse(TxtRate.Text, out _))
             { MessageBox.Show("Room Number and Rate are required.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
             // When editing, the Room passed in is changed in place, so the caller's object changes
@@ -50,8 +50,7 @@ namespace Rooms.Views.Rooms
             room.Floor        = TxtFloor.Text.Trim();
             // A capacity that cannot be read falls back to 2, for example "two" becomes 2.
             room.Capacity     = int.TryParse(TxtCapacity.Text, out int cap) ? cap : 2;
-            // The rate is required but not checked as a number, so text such as "abc" is saved as
-            // 0.
+            // The rate was checked as a number above.
             room.RatePerDay   = decimal.TryParse(TxtRate.Text, out decimal r) ? r : 0;
             // A blank or unreadable extra bed rate is stored as null, not 0.
             room.ExtraBedRate = decimal.TryParse(TxtExtraBed.Text, out decimal eb) ? eb : null;

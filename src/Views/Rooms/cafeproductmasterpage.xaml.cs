@@ -215,10 +215,13 @@ namespace Rooms.Views.Rooms
                 return;
             }
 
-            // An unparseable stock entry is saved as 0, with no warning.
+            // A blank stock entry is saved as 0; an unparseable one is refused.
             decimal stockQty = 0;
-            if (TxtStockQuantity != null)
-                decimal.TryParse(TxtStockQuantity.Text.Trim(), out stockQty);
+            if (TxtStockQuantity != null && !decimal.TryParse(TxtStockQuantity.Text.Trim(), out stockQty) && TxtStockQuantity.Text.Trim() != "")
+            {
+                MessageBox.Show("Please enter a valid stock quantity.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             // The typed text is tried first, so values entered by hand win over the list item. The
             // "%" sign is stripped before parsing.
@@ -261,8 +264,8 @@ namespace Rooms.Views.Rooms
                 else
                 {
                     var existing = db.CafeProducts.Find(_selectedProduct.Id);
-                    // If another user deleted the row in the meantime, nothing is updated, yet the
-                    // save is still reported as successful.
+                    // If another user deleted the row in the meantime, nothing is updated and the
+                    // save is reported as failed.
                     if (existing != null)
                     {
                         existing.ProductName = name;
@@ -274,6 +277,7 @@ namespace Rooms.Views.Rooms
                         existing.IsAvailable = isAvailable;
                         db.CafeProducts.Update(existing);
                     }
+                    else throw new InvalidOperationException("This product no longer exists.");
                 }
 
                 db.SaveChanges();

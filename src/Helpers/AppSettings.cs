@@ -67,6 +67,7 @@ namespace Rooms.Helpers
         public bool WhatsappWebhookAutoStart { get; set; }
         public int WhatsappWebhookPort { get; set; } = 5055;
         public string? WhatsappWebhookVerifyToken { get; set; }
+        public string? WhatsappWebhookAppSecret { get; set; } // Meta app secret; when set, unsigned webhook posts are refused
     }
 
     public class DashboardWidgetSettings

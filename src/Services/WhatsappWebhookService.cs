@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -175,6 +176,21 @@ namespace Rooms.Services
                     // Webhook Message Received!
                     using var reader = new StreamReader(req.InputStream, req.ContentEncoding);
                     string bodyJson = await reader.ReadToEndAsync();
+
+                    // With the Meta app secret set, only a payload signed with it in
+                    // X-Hub-Signature-256 is taken.
+                    string? appSecret = SettingsManager.Load().WhatsappWebhookAppSecret;
+                    if (!string.IsNullOrWhiteSpace(appSecret))
+                    {
+                        string expected = "sha256=" + Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(appSecret), req.ContentEncoding.GetBytes(bodyJson))).ToLowerInvariant();
+                        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(req.Headers["X-Hub-Signature-256"] ?? ""), Encoding.ASCII.GetBytes(expected)))
+                        {
+                            resp.StatusCode = 401;
+                            resp.Close();
+                            Log("⚠️ Webhook payload refused: its signature does not match the app secret.");
+                            return;
+                        }
+                    }
 
                     // Acknowledge Meta server immediately with HTTP 200 OK
                     resp.StatusCode = 200;

@@ -291,6 +291,7 @@ namespace Rooms.Views.Whatsapp
 
             if (TxtWebhookPort != null) TxtWebhookPort.Text = (_settings.WhatsappWebhookPort > 0 ? _settings.WhatsappWebhookPort : 5055).ToString();
             if (TxtWebhookVerifyToken != null) TxtWebhookVerifyToken.Text = !string.IsNullOrWhiteSpace(_settings.WhatsappWebhookVerifyToken) ? _settings.WhatsappWebhookVerifyToken : "jalsazo_secret_token_2026";
+            if (PwdWebhookAppSecret != null) PwdWebhookAppSecret.Password = _settings.WhatsappWebhookAppSecret ?? "";
         }
 
         private void BtnQuickOpenSettings_Click(object sender, RoutedEventArgs e)
@@ -329,6 +330,7 @@ namespace Rooms.Views.Whatsapp
                     _settings.WhatsappWebhookPort = webhookPort;
                 }
                 _settings.WhatsappWebhookVerifyToken = TxtWebhookVerifyToken?.Text?.Trim() ?? "jalsazo_secret_token_2026";
+                _settings.WhatsappWebhookAppSecret = PwdWebhookAppSecret?.Password.Trim();
 
                 SettingsManager.Save(_settings);
 

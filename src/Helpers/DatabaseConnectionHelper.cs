@@ -635,10 +635,11 @@ namespace Rooms.Helpers
         /// </summary>
         private static void CreateOrAttachLocalDbDatabase(SqlConnection masterConn, string dbName, string safeDbIdentifier)
         {
+            string mdfPath = Path.Combine(LocalDbDataFolder, dbName + ".mdf");
+            string userMdf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), dbName + ".mdf");
             try
             {
                 Directory.CreateDirectory(LocalDbDataFolder);
-                string mdfPath = Path.Combine(LocalDbDataFolder, dbName + ".mdf");
                 string ldfPath = Path.Combine(LocalDbDataFolder, dbName + "_log.ldf");
 
                 string escapedMdf = mdfPath.Replace("'", "''");
@@ -661,7 +662,6 @@ namespace Rooms.Helpers
                 }
                 else
                 {
-                    string userMdf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), dbName + ".mdf");
                     string userLdf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), dbName + "_log.ldf");
                     if (File.Exists(userMdf))
                     {
@@ -688,8 +688,7 @@ namespace Rooms.Helpers
                     }
                 }
             }
-            catch when (!File.Exists(Path.Combine(LocalDbDataFolder, dbName + ".mdf")) &&
-                        !File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), dbName + ".mdf")))
+            catch when (!File.Exists(mdfPath) && !File.Exists(userMdf))
             {
                 using var fallbackCmd = masterConn.CreateCommand();
                 fallbackCmd.CommandTimeout = 30;

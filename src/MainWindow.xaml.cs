@@ -138,11 +138,11 @@ namespace Rooms
             string currentRole = SessionManager.CurrentUser?.Role ?? "Receptionist";
 
             // Find visibility for active user role
-            Rooms.Helpers.RoleVisibility vis;
+            RoleVisibility vis;
             if (currentRole == "Developer")
             {
                 // MASTER full access: Developers see and access EVERY single module under ALL screens/pages always
-                vis = new Rooms.Helpers.RoleVisibility
+                vis = new RoleVisibility
                 {
                     // Rooms / Hotel screens
                     ShowRoomsModule = true, ShowBookingsModule = true, ShowCheckInOutModule = true, 
@@ -167,7 +167,7 @@ namespace Rooms
                 // Role names match case-insensitively. A missing role or a null role list gives a
                 // new RoleVisibility with its default flags.
                 vis = settings.Roles?.FirstOrDefault(r => r.RoleName.Equals(currentRole, StringComparison.OrdinalIgnoreCase))?.Visibility 
-                      ?? new Rooms.Helpers.RoleVisibility();
+                      ?? new RoleVisibility();
             }
             
             BtnNavRooms.Visibility = vis.ShowRoomsModule ? Visibility.Visible : Visibility.Collapsed;

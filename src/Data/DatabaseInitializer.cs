@@ -413,10 +413,9 @@ namespace Rooms.Data
             }
 
             // Seed sample expense and custom account heads
-            var directExpenses = db.AccountGroups.FirstOrDefault(g => g.GroupName == "Indirect Expenses");
-            var assetsGroup = db.AccountGroups.FirstOrDefault(g => g.GroupName == "Fixed Assets");
+            var fixedAssetsGroup = db.AccountGroups.FirstOrDefault(g => g.GroupName == "Fixed Assets");
 
-            if (directExpenses != null)
+            if (indirectExpenses != null)
             {
                 if (!db.Accounts.Any(a => a.AccountName == "Laundry Expense"))
                 {
@@ -424,7 +423,7 @@ namespace Rooms.Data
                     {
                         AccountName = "Laundry Expense",
                         AccountCode = "ACC008",
-                        GroupId = directExpenses.Id,
+                        GroupId = indirectExpenses.Id,
                         OpeningBalance = 0,
                         OpeningType = "Dr"
                     });
@@ -436,14 +435,14 @@ namespace Rooms.Data
                     {
                         AccountName = "Construction & Maintenance Expense",
                         AccountCode = "ACC009",
-                        GroupId = directExpenses.Id,
+                        GroupId = indirectExpenses.Id,
                         OpeningBalance = 0,
                         OpeningType = "Dr"
                     });
                 }
             }
 
-            if (assetsGroup != null)
+            if (fixedAssetsGroup != null)
             {
                 if (!db.Accounts.Any(a => a.AccountName == "Furniture & Equipment"))
                 {
@@ -451,7 +450,7 @@ namespace Rooms.Data
                     {
                         AccountName = "Furniture & Equipment",
                         AccountCode = "ACC010",
-                        GroupId = assetsGroup.Id,
+                        GroupId = fixedAssetsGroup.Id,
                         OpeningBalance = 0,
                         OpeningType = "Dr"
                     });
@@ -463,7 +462,7 @@ namespace Rooms.Data
                     {
                         AccountName = "Building & Property Assets",
                         AccountCode = "ACC011",
-                        GroupId = assetsGroup.Id,
+                        GroupId = fixedAssetsGroup.Id,
                         OpeningBalance = 0,
                         OpeningType = "Dr"
                     });

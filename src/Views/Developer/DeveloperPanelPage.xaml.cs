@@ -309,13 +309,13 @@ namespace Rooms.Views.Developer
 
             if (confirmResult != MessageBoxResult.Yes) return;
 
-            var confirmResult2 = MessageBox.Show(
+            var finalConfirmResult = MessageBox.Show(
                 "🛑 FINAL CONFIRMATION: Are you absolutely sure? All test transactions will be deleted. This cannot be undone.",
                 "Confirm Reset (Step 2 of 2)",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Error);
 
-            if (confirmResult2 != MessageBoxResult.Yes) return;
+            if (finalConfirmResult != MessageBoxResult.Yes) return;
 
             try
             {
@@ -372,13 +372,13 @@ namespace Rooms.Views.Developer
 
             if (confirmResult != MessageBoxResult.Yes) return;
 
-            var confirmResult2 = MessageBox.Show(
+            var finalConfirmResult = MessageBox.Show(
                 "🚨 FINAL WARNING: ALL custom configurations, added accounts, users, and rooms will be lost. The app will return to its original clean state.\n\nReset now?",
                 "Confirm Factory Reset (Step 2 of 2)",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Error);
 
-            if (confirmResult2 != MessageBoxResult.Yes) return;
+            if (finalConfirmResult != MessageBoxResult.Yes) return;
 
             try
             {
@@ -767,9 +767,9 @@ namespace Rooms.Views.Developer
                 {
                     // A connection string without "Server=" or "Data Source=" leaves the boxes
                     // showing the local SQLEXPRESS defaults.
-                    if (TxtDbServerIp != null) TxtDbServerIp.Text = ".\\SQLEXPRESS";
+                    if (TxtDbServerIp != null) TxtDbServerIp.Text = DatabaseConnectionHelper.DefaultSqlExpressServer;
                     if (TxtDbPort != null) TxtDbPort.Text = "1433";
-                    if (TxtDbName != null) TxtDbName.Text = "RoomsBookingDB";
+                    if (TxtDbName != null) TxtDbName.Text = DatabaseConnectionHelper.DefaultDatabaseName;
                 }
             }
             finally
@@ -786,12 +786,12 @@ namespace Rooms.Views.Developer
             // These fallbacks apply only when a box is missing, because an empty box yields an
             // empty string.
             string port = TxtDbPort?.Text?.Trim() ?? "1433";
-            string db = TxtDbName?.Text?.Trim() ?? "RoomsBookingDB";
+            string db = TxtDbName?.Text?.Trim() ?? DatabaseConnectionHelper.DefaultDatabaseName;
             string user = TxtDbUser?.Text?.Trim() ?? "";
             string pass = TxtDbPassword?.Text?.Trim() ?? "";
 
             // An empty server name becomes the local SQLEXPRESS instance.
-            if (string.IsNullOrEmpty(server)) server = ".\\SQLEXPRESS";
+            if (string.IsNullOrEmpty(server)) server = DatabaseConnectionHelper.DefaultSqlExpressServer;
 
             string serverDataSource = !string.IsNullOrEmpty(port) && port != "1433" && !server.Contains("\\")
                 ? $"{server},{port}"
@@ -815,16 +815,16 @@ namespace Rooms.Views.Developer
             // string set below is not overwritten. There is no try/finally here, so the flag must
             // be reset before anything that can throw.
             _isUpdatingDbFields = true;
-            if (TxtDbServerIp != null) TxtDbServerIp.Text = "(localdb)\\MSSQLLocalDB";
+            if (TxtDbServerIp != null) TxtDbServerIp.Text = DatabaseConnectionHelper.DefaultLocalDbServer;
             if (TxtDbPort != null) TxtDbPort.Text = "1433";
-            if (TxtDbName != null) TxtDbName.Text = "RoomsBookingDB";
+            if (TxtDbName != null) TxtDbName.Text = DatabaseConnectionHelper.DefaultDatabaseName;
             if (TxtDbUser != null) TxtDbUser.Text = "";
             if (TxtDbPassword != null) TxtDbPassword.Text = "";
             _isUpdatingDbFields = false;
 
             if (TxtDbConnection != null)
             {
-                TxtDbConnection.Text = DatabaseConnectionHelper.BuildDefaultLocalDbConnectionString("RoomsBookingDB");
+                TxtDbConnection.Text = DatabaseConnectionHelper.BuildDefaultLocalDbConnectionString(DatabaseConnectionHelper.DefaultDatabaseName);
             }
 
             MessageBox.Show("Set database connection string to Built-in LocalDB mode! Click 'Save System Configuration' at the bottom of the card to apply.", "LocalDB Mode Set", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -848,16 +848,16 @@ namespace Rooms.Views.Developer
             // This works the same way as the LocalDB button. The flag stays set only while the
             // fields change, so the helper-built string below is what remains in the box.
             _isUpdatingDbFields = true;
-            if (TxtDbServerIp != null) TxtDbServerIp.Text = ".\\SQLEXPRESS";
+            if (TxtDbServerIp != null) TxtDbServerIp.Text = DatabaseConnectionHelper.DefaultSqlExpressServer;
             if (TxtDbPort != null) TxtDbPort.Text = "1433";
-            if (TxtDbName != null) TxtDbName.Text = "RoomsBookingDB";
+            if (TxtDbName != null) TxtDbName.Text = DatabaseConnectionHelper.DefaultDatabaseName;
             if (TxtDbUser != null) TxtDbUser.Text = "";
             if (TxtDbPassword != null) TxtDbPassword.Text = "";
             _isUpdatingDbFields = false;
 
             if (TxtDbConnection != null)
             {
-                TxtDbConnection.Text = DatabaseConnectionHelper.BuildLocalSqlConnectionString(".\\SQLEXPRESS", "RoomsBookingDB");
+                TxtDbConnection.Text = DatabaseConnectionHelper.BuildLocalSqlConnectionString(DatabaseConnectionHelper.DefaultSqlExpressServer, DatabaseConnectionHelper.DefaultDatabaseName);
             }
             MessageBox.Show("Set database connection string to Local SQLEXPRESS mode! Click 'Save System Configuration' at the bottom of the card to apply.", "Local SQLEXPRESS Set", MessageBoxButton.OK, MessageBoxImage.Information);
         }

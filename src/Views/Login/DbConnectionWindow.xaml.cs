@@ -104,7 +104,7 @@ namespace Rooms.Views.Login
                 PopulateServerComboForMode(mode, builder.DataSource);
 
                 // Fill Database
-                TxtDatabase.Text = string.IsNullOrWhiteSpace(builder.InitialCatalog) ? "RoomsBookingDB" : builder.InitialCatalog;
+                TxtDatabase.Text = string.IsNullOrWhiteSpace(builder.InitialCatalog) ? DatabaseConnectionHelper.DefaultDatabaseName : builder.InitialCatalog;
 
                 // Fill Auth
                 if (builder.IntegratedSecurity)
@@ -127,8 +127,8 @@ namespace Rooms.Views.Login
             catch
             {
                 RbModeLocalDb.IsChecked = true;
-                PopulateServerComboForMode(SqlEngineMode.LocalDb, "(localdb)\\MSSQLLocalDB");
-                TxtDatabase.Text = "RoomsBookingDB";
+                PopulateServerComboForMode(SqlEngineMode.LocalDb, DatabaseConnectionHelper.DefaultLocalDbServer);
+                TxtDatabase.Text = DatabaseConnectionHelper.DefaultDatabaseName;
                 CboAuth.SelectedIndex = 0;
                 ChkTrustCertificate.IsChecked = true;
                 ChkEncrypt.IsChecked = false;
@@ -148,9 +148,9 @@ namespace Rooms.Views.Login
             if (mode == SqlEngineMode.LocalDb)
             {
                 LblServer.Content = "LOCALDB INSTANCE";
-                CboServer.Items.Add("(localdb)\\MSSQLLocalDB");
+                CboServer.Items.Add(DatabaseConnectionHelper.DefaultLocalDbServer);
                 CboServer.Text = string.IsNullOrWhiteSpace(preferredValue) || !DatabaseConnectionHelper.IsLocalDbServer(preferredValue) 
-                    ? "(localdb)\\MSSQLLocalDB" 
+                    ? DatabaseConnectionHelper.DefaultLocalDbServer 
                     : preferredValue;
                 BtnStartEngine.Visibility = Visibility.Visible;
                 BtnStartEngine.Content = "🛠️ Start / Fix";
@@ -165,9 +165,9 @@ namespace Rooms.Views.Login
 
                 // The fallback entries are added only if discovery did not already list them, so
                 // they never appear twice.
-                if (!CboServer.Items.Contains(@".\SQLEXPRESS"))
+                if (!CboServer.Items.Contains(DatabaseConnectionHelper.DefaultSqlExpressServer))
                 {
-                    CboServer.Items.Add(@".\SQLEXPRESS");
+                    CboServer.Items.Add(DatabaseConnectionHelper.DefaultSqlExpressServer);
                 }
                 if (!CboServer.Items.Contains("localhost"))
                 {
@@ -182,7 +182,7 @@ namespace Rooms.Views.Login
                 {
                     // With no detected instance, the text falls back to the SQLEXPRESS named
                     // instance on this machine.
-                    CboServer.Text = _localSqlInstances.FirstOrDefault() ?? @".\SQLEXPRESS";
+                    CboServer.Text = _localSqlInstances.FirstOrDefault() ?? DatabaseConnectionHelper.DefaultSqlExpressServer;
                 }
                 BtnStartEngine.Visibility = Visibility.Visible;
                 BtnStartEngine.Content = "🚀 Start SQL";
@@ -309,7 +309,7 @@ namespace Rooms.Views.Login
             var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder
             {
                 DataSource = server,
-                InitialCatalog = string.IsNullOrWhiteSpace(dbName) ? "RoomsBookingDB" : dbName,
+                InitialCatalog = string.IsNullOrWhiteSpace(dbName) ? DatabaseConnectionHelper.DefaultDatabaseName : dbName,
                 MultipleActiveResultSets = false,
                 TrustServerCertificate = ChkTrustCertificate.IsChecked == true,
                 Encrypt = DatabaseConnectionHelper.IsLocalDbServer(server) 
@@ -363,7 +363,7 @@ namespace Rooms.Views.Login
 
             // Read on the UI thread before Task.Run, because the background work must not touch
             // controls.
-            string dbName = string.IsNullOrWhiteSpace(TxtDatabase.Text) ? "RoomsBookingDB" : TxtDatabase.Text.Trim();
+            string dbName = string.IsNullOrWhiteSpace(TxtDatabase.Text) ? DatabaseConnectionHelper.DefaultDatabaseName : TxtDatabase.Text.Trim();
 
             // Written from inside the background task and read after the await. The first working
             // engine returns early and wins.
@@ -380,7 +380,7 @@ namespace Rooms.Views.Login
                     var testRes = DatabaseConnectionHelper.TestConnection(localdbConn, timeoutSeconds: 5);
                     if (testRes.Success)
                     {
-                        foundResult = (true, SqlEngineMode.LocalDb, "(localdb)\\MSSQLLocalDB", testRes.Message);
+                        foundResult = (true, SqlEngineMode.LocalDb, DatabaseConnectionHelper.DefaultLocalDbServer, testRes.Message);
                         return;
                     }
                 }

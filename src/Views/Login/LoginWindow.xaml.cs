@@ -37,7 +37,7 @@ namespace Rooms.Views.Login
 
             if (!string.IsNullOrEmpty(settings.LogoPath))
             {
-                string absPath = global::Rooms.Helpers.FileHelper.GetAbsolutePath(settings.LogoPath);
+                string absPath = FileHelper.GetAbsolutePath(settings.LogoPath);
                 if (File.Exists(absPath))
                 {
                     try

@@ -21,7 +21,7 @@ using Rooms.Services;
 
 namespace Rooms.Views.Whatsapp
 {
-    public partial class WhatsappPage : System.Windows.Controls.Page
+    public partial class WhatsappPage : Page
     {
         /// <summary>
         /// The verify token used while the setting is blank; start-up's listener uses it too.
@@ -115,7 +115,7 @@ namespace Rooms.Views.Whatsapp
             // A stored port of zero or less means "unset", so the listener falls back to 5055. The
             // same fallback appears wherever a port is read.
             int savedPort = _settings.WhatsappWebhookPort > 0 ? _settings.WhatsappWebhookPort : 5055;
-            string token = !string.IsNullOrWhiteSpace(_settings.WhatsappWebhookVerifyToken) ? _settings.WhatsappWebhookVerifyToken : "jalsazo_secret_token_2026";
+            string token = !string.IsNullOrWhiteSpace(_settings.WhatsappWebhookVerifyToken) ? _settings.WhatsappWebhookVerifyToken : DefaultVerifyToken;
 
             // Auto-start listener if flag is enabled
             if (_settings.WhatsappWebhookAutoStart)
@@ -290,7 +290,7 @@ namespace Rooms.Views.Whatsapp
             if (TxtConfigMetaLang != null) TxtConfigMetaLang.Text = _settings.WhatsappMetaLanguageCode ?? "en_US";
 
             if (TxtWebhookPort != null) TxtWebhookPort.Text = (_settings.WhatsappWebhookPort > 0 ? _settings.WhatsappWebhookPort : 5055).ToString();
-            if (TxtWebhookVerifyToken != null) TxtWebhookVerifyToken.Text = !string.IsNullOrWhiteSpace(_settings.WhatsappWebhookVerifyToken) ? _settings.WhatsappWebhookVerifyToken : "jalsazo_secret_token_2026";
+            if (TxtWebhookVerifyToken != null) TxtWebhookVerifyToken.Text = !string.IsNullOrWhiteSpace(_settings.WhatsappWebhookVerifyToken) ? _settings.WhatsappWebhookVerifyToken : DefaultVerifyToken;
             if (PwdWebhookAppSecret != null) PwdWebhookAppSecret.Password = _settings.WhatsappWebhookAppSecret ?? "";
         }
 
@@ -329,7 +329,7 @@ namespace Rooms.Views.Whatsapp
                 {
                     _settings.WhatsappWebhookPort = webhookPort;
                 }
-                _settings.WhatsappWebhookVerifyToken = TxtWebhookVerifyToken?.Text?.Trim() ?? "jalsazo_secret_token_2026";
+                _settings.WhatsappWebhookVerifyToken = TxtWebhookVerifyToken?.Text?.Trim() ?? DefaultVerifyToken;
                 _settings.WhatsappWebhookAppSecret = PwdWebhookAppSecret?.Password.Trim();
 
                 SettingsManager.Save(_settings);
@@ -512,7 +512,7 @@ namespace Rooms.Views.Whatsapp
             // An unparsable port box falls back to 5055 for this start only; nothing is saved
             // here.
             int port = int.TryParse(TxtWebhookPort?.Text?.Trim(), out int p) ? p : 5055;
-            string token = TxtWebhookVerifyToken?.Text?.Trim() ?? "jalsazo_secret_token_2026";
+            string token = TxtWebhookVerifyToken?.Text?.Trim() ?? DefaultVerifyToken;
 
             StartWebhookListener(port, token);
             MessageBox.Show($"Webhook listener started on port {port}!\n\nPrefixes: http://localhost:{port}/ and http://localhost:{port}/webhook/\n\nNow open your tunnel and verify in Meta Console.", "Webhook Active", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -540,7 +540,7 @@ namespace Rooms.Views.Whatsapp
             else
             {
                 int port = _settings.WhatsappWebhookPort > 0 ? _settings.WhatsappWebhookPort : 5055;
-                string token = !string.IsNullOrWhiteSpace(_settings.WhatsappWebhookVerifyToken) ? _settings.WhatsappWebhookVerifyToken : "jalsazo_secret_token_2026";
+                string token = !string.IsNullOrWhiteSpace(_settings.WhatsappWebhookVerifyToken) ? _settings.WhatsappWebhookVerifyToken : DefaultVerifyToken;
 
                 StartWebhookListener(port, token);
                 WhatsappWebhookService.Instance.StartTunnel(port);
@@ -571,7 +571,7 @@ namespace Rooms.Views.Whatsapp
         private void BtnStartCloudflare_Click(object sender, RoutedEventArgs e)
         {
             int port = int.TryParse(TxtWebhookPort?.Text?.Trim(), out int p) ? p : 5055;
-            string token = TxtWebhookVerifyToken?.Text?.Trim() ?? "jalsazo_secret_token_2026";
+            string token = TxtWebhookVerifyToken?.Text?.Trim() ?? DefaultVerifyToken;
 
             StartWebhookListener(port, token);
             WhatsappWebhookService.Instance.StartTunnel(port);
@@ -1599,7 +1599,7 @@ namespace Rooms.Views.Whatsapp
 
             int successCount = 0;
             int failCount = 0;
-            var failedRecipients = new List<(WhatsappRecipientViewModel, string phone, string msg, string err)>();
+            var failedRecipients = new List<(WhatsappRecipientViewModel recipient, string phone, string msg, string err)>();
 
             for (int i = 0; i < selected.Count; i++)
             {
@@ -1679,8 +1679,8 @@ namespace Rooms.Views.Whatsapp
                     foreach (var f in failedRecipients)
                     {
                         LaunchDirectWhatsappWeb(f.phone, f.msg, imageAttachment);
-                        RecordChatMessage(f.phone, f.Item1.FullName, f.msg, true, "Web Opened");
-                        LogDispatch(f.Item1.FullName, f.phone, "Direct Web", "Fallback Web Opened", f.msg);
+                        RecordChatMessage(f.phone, f.recipient.FullName, f.msg, true, "Web Opened");
+                        LogDispatch(f.recipient.FullName, f.phone, "Direct Web", "Fallback Web Opened", f.msg);
                         await Task.Delay(1200);
                     }
                 }
@@ -1811,7 +1811,7 @@ namespace Rooms.Views.Whatsapp
                     object messagePayload;
                     if (useTemplate)
                     {
-                        var components = new System.Collections.Generic.List<object>();
+                        var components = new List<object>();
                         if (hasImage)
                         {
                             // A Meta header image must be a link. A local file path is passed

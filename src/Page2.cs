@@ -14,10 +14,6 @@ using Android.Support.V4.App;
 using Npgsql;
 using AndroidHUD;
 
-using NpgsqlConnection = Npgsql.NpgsqlConnection;
-using NpgsqlCommand = Npgsql.NpgsqlCommand;
-using NpgsqlDataReader = Npgsql.NpgsqlDataReader;
-using NpgsqlParameter = Npgsql.NpgsqlParameter;
 using NpgsqlDbType = NpgsqlTypes.NpgsqlDbType;
 
 namespace Rooms

@@ -37,55 +37,55 @@ namespace Rooms
 			{
 				try
 				{
-					ISharedPreferencesEditor SEditor = 
+					ISharedPreferencesEditor editor = 
 						Activity.GetSharedPreferences(FileName, FileCreationMode.Private).Edit();
 					
 					// Keys are removed and rewritten on the same editor; nothing is stored until
 					// Commit.
-					SEditor.Remove("Operatore");
-					SEditor.Remove("Server");
-					SEditor.Remove("DBName");
-					SEditor.Remove("UserID");
-					SEditor.Remove("Password");
-					SEditor.Remove("MaxDelta");
-					SEditor.Remove("Offset");
-					SEditor.Remove("SyncDelay");
+					editor.Remove("Operatore");
+					editor.Remove("Server");
+					editor.Remove("DBName");
+					editor.Remove("UserID");
+					editor.Remove("Password");
+					editor.Remove("MaxDelta");
+					editor.Remove("Offset");
+					editor.Remove("SyncDelay");
 					
 					Main.Operatore = view.FindViewById<EditText>(Resource.Id.TxtOperatore).Text;
 					
-					SEditor.PutString("Operatore", Main.Operatore);
+					editor.PutString("Operatore", Main.Operatore);
 					
 					Main.Server = view.FindViewById<EditText>(Resource.Id.TxtServer).Text;
 					
-					SEditor.PutString("Server", Main.Server);
+					editor.PutString("Server", Main.Server);
 					
 					Main.DBName = view.FindViewById<EditText>(Resource.Id.TxtDBName).Text;
 					
-					SEditor.PutString("DBName", Main.DBName);
+					editor.PutString("DBName", Main.DBName);
 					
 					Main.UserID = view.FindViewById<EditText>(Resource.Id.TxtUserId).Text;
 					
-					SEditor.PutString("UserID", Main.UserID);
+					editor.PutString("UserID", Main.UserID);
 					
 					Main.Password = view.FindViewById<EditText>(Resource.Id.TxtPassword).Text;
 					
-					SEditor.PutString("Password", Main.Password);
+					editor.PutString("Password", Main.Password);
 					
 					// TimeSpan.Parse expects forms such as "00:05:00"; any other text lands in the
 					// catch below.
 					Main.MaxDelta = TimeSpan.Parse(view.FindViewById<EditText>(Resource.Id.TxtMaxDelta).Text);
 					
-					SEditor.PutString("MaxDelta", Main.MaxDelta.ToString());
+					editor.PutString("MaxDelta", Main.MaxDelta.ToString());
 					
 					Main.Offset = TimeSpan.Parse(view.FindViewById<EditText>(Resource.Id.TxtOffset).Text);
 					
-					SEditor.PutString("Offset", Main.Offset.ToString());
+					editor.PutString("Offset", Main.Offset.ToString());
 					
 					Main.SyncDelay = TimeSpan.Parse(view.FindViewById<EditText>(Resource.Id.TxtSyncDelay).Text);
 					
-					SEditor.PutString("SyncDelay", Main.SyncDelay.ToString());
+					editor.PutString("SyncDelay", Main.SyncDelay.ToString());
 					
-					SEditor.Commit();
+					editor.Commit();
 					
 					// Switching back to tab 0 happens only after a successful save.
 					Main.TabPage = 0;
@@ -111,18 +111,18 @@ namespace Rooms
 		
 		private void LoadControls(View view)
 		{
-			ISharedPreferences SEditor = Activity.GetSharedPreferences(FileName, FileCreationMode.Private);
+			ISharedPreferences prefs = Activity.GetSharedPreferences(FileName, FileCreationMode.Private);
 			
 			// Stored values win; the current Main values serve as defaults when a key has never
 			// been saved.
-			view.FindViewById<EditText>(Resource.Id.TxtOperatore).Text = SEditor.GetString("Operatore", Main.Operatore);
-			view.FindViewById<EditText>(Resource.Id.TxtServer).Text = SEditor.GetString("Server", Main.Server);
-			view.FindViewById<EditText>(Resource.Id.TxtDBName).Text = SEditor.GetString("DBName", Main.DBName);
-			view.FindViewById<EditText>(Resource.Id.TxtUserId).Text = SEditor.GetString("UserID", Main.UserID);
-			view.FindViewById<EditText>(Resource.Id.TxtPassword).Text = SEditor.GetString("Password", Main.Password);
-			view.FindViewById<EditText>(Resource.Id.TxtMaxDelta).Text = SEditor.GetString("MaxDelta", Main.MaxDelta.ToString());
-			view.FindViewById<EditText>(Resource.Id.TxtOffset).Text = SEditor.GetString("Offset", Main.Offset.ToString());
-			view.FindViewById<EditText>(Resource.Id.TxtSyncDelay).Text = SEditor.GetString("SyncDelay", Main.SyncDelay.ToString());
+			view.FindViewById<EditText>(Resource.Id.TxtOperatore).Text = prefs.GetString("Operatore", Main.Operatore);
+			view.FindViewById<EditText>(Resource.Id.TxtServer).Text = prefs.GetString("Server", Main.Server);
+			view.FindViewById<EditText>(Resource.Id.TxtDBName).Text = prefs.GetString("DBName", Main.DBName);
+			view.FindViewById<EditText>(Resource.Id.TxtUserId).Text = prefs.GetString("UserID", Main.UserID);
+			view.FindViewById<EditText>(Resource.Id.TxtPassword).Text = prefs.GetString("Password", Main.Password);
+			view.FindViewById<EditText>(Resource.Id.TxtMaxDelta).Text = prefs.GetString("MaxDelta", Main.MaxDelta.ToString());
+			view.FindViewById<EditText>(Resource.Id.TxtOffset).Text = prefs.GetString("Offset", Main.Offset.ToString());
+			view.FindViewById<EditText>(Resource.Id.TxtSyncDelay).Text = prefs.GetString("SyncDelay", Main.SyncDelay.ToString());
 		}
 	}
 }

@@ -48,20 +48,20 @@ namespace Rooms
             viewPager = FindViewById<ViewPager>(Resource.Id.pager);
             tabsAdapter = new TabsAdapter(this, tabHost, viewPager);
 
-            TextView lblIndicator1 = new TextView(this);
-            lblIndicator1.Text = "Input";
+            TextView lblInput = new TextView(this);
+            lblInput.Text = "Input";
 
-            tabsAdapter.AddTab(tabHost.NewTabSpec("Input").SetIndicator(lblIndicator1), Java.Lang.Class.FromType(typeof(Page1)), null);
+            tabsAdapter.AddTab(tabHost.NewTabSpec("Input").SetIndicator(lblInput), Java.Lang.Class.FromType(typeof(Page1)), null);
 
-            TextView lblIndicator2 = new TextView(this);
-            lblIndicator2.Text = "List";
+            TextView lblList = new TextView(this);
+            lblList.Text = "List";
 
-            tabsAdapter.AddTab(tabHost.NewTabSpec("List").SetIndicator(lblIndicator2), Java.Lang.Class.FromType(typeof(Page2)), null);
+            tabsAdapter.AddTab(tabHost.NewTabSpec("List").SetIndicator(lblList), Java.Lang.Class.FromType(typeof(Page2)), null);
 
-            TextView lblIndicator3 = new TextView(this);
-            lblIndicator3.Text = "Settings";
+            TextView lblSettings = new TextView(this);
+            lblSettings.Text = "Settings";
 
-            tabsAdapter.AddTab(tabHost.NewTabSpec("Settings").SetIndicator(lblIndicator3), Java.Lang.Class.FromType(typeof(Page3)), null);
+            tabsAdapter.AddTab(tabHost.NewTabSpec("Settings").SetIndicator(lblSettings), Java.Lang.Class.FromType(typeof(Page3)), null);
 
             tabsAdapter.PageSelected += delegate(int page) 
             {
@@ -73,7 +73,7 @@ namespace Rooms
                     }
             };
             
-            ISharedPreferences prefs = GetSharedPreferences("Rooms.xml", FileCreationMode.Private);
+            ISharedPreferences prefs = GetSharedPreferences(Page3.FileName, FileCreationMode.Private);
             Operatore = prefs.GetString("Operatore", "1");
 
             Server = prefs.GetString("Server", "192.168.8.215");
@@ -751,7 +751,7 @@ namespace Rooms
                 string[] s = type.ToString().Split('.');
                 string table = s[1];
 
-                int iD = -1;
+                int identityIndex = -1;
 
                 sql = "INSERT INTO \"" + table + "\" (";
 
@@ -760,7 +760,7 @@ namespace Rooms
                     object[] attr = prop[i].GetCustomAttributes(typeof(IdentityAttribute), true);
 
                     if (attr.Length > 0)
-                        iD = i;
+                        identityIndex = i;
                     else
                     {
                         sql += "\"" + prop[i].Name + "\"";
@@ -773,7 +773,7 @@ namespace Rooms
 
                 for (int i = 0; i < prop.Length - 1; i++)
                 {
-                    if (i != iD)
+                    if (i != identityIndex)
                     {
                         Object valueO = prop[i].GetValue(objGen, null);
 
@@ -814,8 +814,8 @@ namespace Rooms
                     sql += value.ToString();
 
                 string sqlIdentity;
-                if (iD >= 0)
-                   sqlIdentity = sql + ") RETURNING \"" + prop[iD].Name + "\";";
+                if (identityIndex >= 0)
+                   sqlIdentity = sql + ") RETURNING \"" + prop[identityIndex].Name + "\";";
                 else
                     sqlIdentity = sql + ");";
                 NpgsqlCommand command = new NpgsqlCommand(sqlIdentity, Conn);
@@ -823,8 +823,8 @@ namespace Rooms
                     command.Parameters.AddWithValue(":p" + j, values[j]);
                 object newID = command.ExecuteScalar();
 
-                if (iD >= 0)
-                    prop[iD].SetValue(objGen, Convert.ChangeType(newID, prop[iD].PropertyType));
+                if (identityIndex >= 0)
+                    prop[identityIndex].SetValue(objGen, Convert.ChangeType(newID, prop[identityIndex].PropertyType));
 
                 retVal = true;
             }

@@ -603,7 +603,7 @@ namespace Rooms.Services
 
             // One row is returned per cash or bank line in the range, not per voucher, so a
             // voucher touching two cash or bank accounts is prorated once for each of those lines.
-            var cbVouchers = db.JournalEntries
+            var cashBankEntries = db.JournalEntries
                 .Include(je => je.Voucher)
                     .ThenInclude(v => v.Entries)
                         .ThenInclude(e => e.Account)
@@ -613,9 +613,9 @@ namespace Rooms.Services
             var recGroup = new Dictionary<string, decimal>();
             var payGroup = new Dictionary<string, decimal>();
 
-            foreach (var cbe in cbVouchers)
+            foreach (var cashBankEntry in cashBankEntries)
             {
-                var v = cbe.Voucher;
+                var v = cashBankEntry.Voucher;
                 if (v == null) continue;
 
                 decimal totalDr = v.Entries.Sum(x => x.DrAmount);
@@ -624,7 +624,7 @@ namespace Rooms.Services
                 // A cash or bank line that is debited counts as a receipt, but only if the voucher
                 // has some credit to divide it against, which keeps the weight division below from
                 // dividing by zero.
-                if (cbe.DrAmount > 0 && totalCr > 0)
+                if (cashBankEntry.DrAmount > 0 && totalCr > 0)
                 {
                     // Credit lines that hit another cash or bank account are left out, so a contra
                     // between cash and bank adds nothing to receipts.
@@ -636,7 +636,7 @@ namespace Rooms.Services
                         // receipt against credits of 600 Room Income and 400 Party Hall Income
                         // adds 600 and 400 to those two receipt rows.
                         decimal weight = split.CrAmount / totalCr;
-                        decimal proRated = cbe.DrAmount * weight;
+                        decimal proRated = cashBankEntry.DrAmount * weight;
 
                         if (recGroup.ContainsKey(accName)) recGroup[accName] += proRated;
                         else recGroup[accName] = proRated;
@@ -646,7 +646,7 @@ namespace Rooms.Services
 
                 // A cash or bank line that is credited counts as a payment; the totalDr check
                 // keeps the division below from dividing by zero.
-                if (cbe.CrAmount > 0 && totalDr > 0)
+                if (cashBankEntry.CrAmount > 0 && totalDr > 0)
                 {
                     foreach (var split in v.Entries.Where(x => x.DrAmount > 0 && !cbIds.Contains(x.AccountId)).ToList())
                     {
@@ -655,7 +655,7 @@ namespace Rooms.Services
                         // non-cash debit lines by their share of the voucher's debit total, so a
                         // voucher with several expense lines shows each one in proportion.
                         decimal weight = split.DrAmount / totalDr;
-                        decimal proRated = cbe.CrAmount * weight;
+                        decimal proRated = cashBankEntry.CrAmount * weight;
 
                         if (payGroup.ContainsKey(accName)) payGroup[accName] += proRated;
                         else payGroup[accName] = proRated;

@@ -13,7 +13,7 @@ namespace Rooms.Views.Accounts;
 /// One line of a voucher being entered; the group choice narrows which accounts can be picked, and
 /// picking an account first fills in its group.
 /// </summary>
-public class VoucherEntryRow : System.ComponentModel.INotifyPropertyChanged
+public class VoucherEntryRow : INotifyPropertyChanged
 {
     private AccountGroup? _selectedGroup;
     private Account?      _selectedAccount;
@@ -114,8 +114,8 @@ public class VoucherEntryRow : System.ComponentModel.INotifyPropertyChanged
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    private void OnPropertyChanged([CallerMemberName] string? p = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
+    private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
 /// <summary>

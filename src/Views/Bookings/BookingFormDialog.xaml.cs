@@ -75,7 +75,7 @@ namespace Rooms.Views.Bookings
             var bookingRoomIds = new List<int>();
             if (_booking != null && _booking.RoomId > 0)
             {
-                using var ctx = new global::Rooms.Data.AppDbContext();
+                using var ctx = new AppDbContext();
                 foreach (var row in ctx.Bookings.Where(x => x.BookingNo == _booking.BookingNo).ToList().OrderBy(x => x.Id == _booking.Id))
                 {
                     if (!_service.IsRoomAvailable(row.RoomId, ci, co, row.Id)) continue;
@@ -303,7 +303,7 @@ namespace Rooms.Views.Bookings
             if (_booking != null)
             {
                 // Update Mode: remove ALL existing bookings for common booking number that are NOT in selectedRooms
-                using var ctx = new global::Rooms.Data.AppDbContext();
+                using var ctx = new AppDbContext();
                 // A booking number spans one row per room. All rows that share it are loaded, so
                 // rooms that were unticked can be dropped and kept rooms can be updated in place.
                 var remaining = ctx.Bookings.Where(b => b.BookingNo == _booking.BookingNo).ToList();

@@ -94,7 +94,7 @@ namespace Rooms.Views.Rooms
                     Margin = new Thickness(8),
                     CornerRadius = new CornerRadius(12),
                     Background = Brushes.White,
-                    Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 15, ShadowDepth = 2, Opacity = 0.1, Color = System.Windows.Media.Colors.Black },
+                    Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 15, ShadowDepth = 2, Opacity = 0.1, Color = Colors.Black },
                     Tag = room
                 };
 
@@ -102,7 +102,7 @@ namespace Rooms.Views.Rooms
                 {
                     Height = 6,
                     CornerRadius = new CornerRadius(12, 12, 0, 0),
-                    Background = new System.Windows.Media.BrushConverter().ConvertFromString(statusColor) as System.Windows.Media.Brush
+                    Background = new BrushConverter().ConvertFromString(statusColor) as Brush
                 };
 
                 var stack = new StackPanel { Margin = new Thickness(12), HorizontalAlignment = HorizontalAlignment.Center };
@@ -120,7 +120,7 @@ namespace Rooms.Views.Rooms
                     FontSize = 16,
                     FontWeight = FontWeights.Bold,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Foreground = new System.Windows.Media.BrushConverter().ConvertFromString("#2C3E50") as System.Windows.Media.Brush
+                    Foreground = new BrushConverter().ConvertFromString("#2C3E50") as Brush
                 });
 
                 stack.Children.Add(new TextBlock
@@ -128,7 +128,7 @@ namespace Rooms.Views.Rooms
                     Text = room.RoomType,
                     FontSize = 11,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Foreground = new System.Windows.Media.BrushConverter().ConvertFromString("#7F8C8D") as System.Windows.Media.Brush
+                    Foreground = new BrushConverter().ConvertFromString("#7F8C8D") as Brush
                 });
 
                 stack.Children.Add(new TextBlock
@@ -136,7 +136,7 @@ namespace Rooms.Views.Rooms
                     Text = $"₹{room.RatePerDay:N0}/night",
                     FontSize = 12,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Foreground = new System.Windows.Media.BrushConverter().ConvertFromString("#1A6B8A") as System.Windows.Media.Brush,
+                    Foreground = new BrushConverter().ConvertFromString("#1A6B8A") as Brush,
                     FontWeight = FontWeights.SemiBold,
                     Margin = new Thickness(0, 4, 0, 4)
                 });
@@ -145,7 +145,7 @@ namespace Rooms.Views.Rooms
                 {
                     CornerRadius = new CornerRadius(4),
                     Padding = new Thickness(8, 3, 8, 3),
-                    Background = new System.Windows.Media.BrushConverter().ConvertFromString(statusColor) as System.Windows.Media.Brush,
+                    Background = new BrushConverter().ConvertFromString(statusColor) as Brush,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Child = new TextBlock
                     {
@@ -164,7 +164,7 @@ namespace Rooms.Views.Rooms
                         Text = "👤 " + guestName,
                         FontSize = 10,
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        Foreground = new System.Windows.Media.BrushConverter().ConvertFromString("#7F8C8D") as System.Windows.Media.Brush,
+                        Foreground = new BrushConverter().ConvertFromString("#7F8C8D") as Brush,
                         TextTrimming = TextTrimming.CharacterEllipsis,
                         Margin = new Thickness(0, 4, 0, 0)
                     });
@@ -183,8 +183,8 @@ namespace Rooms.Views.Rooms
                     Tag = room,
                     FontSize = 11,
                     Padding = new Thickness(10, 4, 10, 4),
-                    Background = new System.Windows.Media.BrushConverter().ConvertFromString("#EAF4F9") as System.Windows.Media.Brush,
-                    Foreground = new System.Windows.Media.BrushConverter().ConvertFromString("#1A6B8A") as System.Windows.Media.Brush,
+                    Background = new BrushConverter().ConvertFromString("#EAF4F9") as Brush,
+                    Foreground = new BrushConverter().ConvertFromString("#1A6B8A") as Brush,
                     BorderThickness = new Thickness(0),
                     Cursor = System.Windows.Input.Cursors.Hand
                 };

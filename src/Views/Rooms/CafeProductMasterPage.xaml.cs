@@ -10,7 +10,7 @@ using Rooms.Helpers;
 
 namespace Rooms.Views.Rooms
 {
-    public partial class CafeProductMasterPage : System.Windows.Controls.Page
+    public partial class CafeProductMasterPage : Page
     {
         private CafeProduct _selectedProduct;
         private List<CafeProduct> _allProducts = new();
@@ -95,21 +95,21 @@ namespace Rooms.Views.Rooms
             DgProducts.ItemsSource = filtered.ToList();
         }
 
-        private void TxtSearch_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TxtSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
             ApplyFilter();
         }
-        private void CmbCategoryFilter_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void CmbCategoryFilter_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ApplyFilter();
         }
 
-        private void BtnRefresh_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void BtnRefresh_Click(object sender, RoutedEventArgs e)
         {
             LoadProducts();
         }
 
-        private void DgProducts_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void DgProducts_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (DgProducts.SelectedItem is CafeProduct selected)
             {
@@ -194,12 +194,12 @@ namespace Rooms.Views.Rooms
             DgProducts.SelectedItem = null;
         }
 
-        private void BtnCancel_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
             ClearForm();
         }
 
-        private void BtnSave_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void BtnSave_Click(object sender, RoutedEventArgs e)
         {
             string name = TxtProductName.Text.Trim();
             if (string.IsNullOrEmpty(name))
@@ -293,11 +293,11 @@ namespace Rooms.Views.Rooms
             }
         }
 
-        private void BtnManageCategories_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void BtnManageCategories_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new ManageCategoriesDialog
             {
-                Owner = System.Windows.Window.GetWindow(this)
+                Owner = Window.GetWindow(this)
             };
             if (dialog.ShowDialog() == true)
             {
@@ -308,7 +308,7 @@ namespace Rooms.Views.Rooms
             }
         }
 
-        private void BtnDelete_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
             if (_selectedProduct == null) return;
 
